@@ -1,0 +1,61 @@
+/*
+ * Holds the message text, icon name, colour and button visibility that a message box view binds
+ * to. Each setter raises PropertyChanged under the property's own name, so the bound view
+ * refreshes on every assignment.
+ */
+using GalaSoft.MvvmLight;
+using System.Windows;
+
+namespace Duplicator.ViewModel
+{
+    public class MsgBoxViewModel : ViewModelBase
+    {
+        private string icon;
+        public string Icon
+        {
+            get { return icon; }
+            set
+            {
+                icon = value;
+                RaisePropertyChanged("Icon");
+            }
+        }
+
+        private string color;
+        public string Color
+        {
+            get { return color; }
+            set
+            {
+                color = value;
+                RaisePropertyChanged("Color");
+            }
+        }
+
+        private string msg;
+        public string Msg
+        {
+            get { return msg; }
+            set
+            {
+                msg = value;
+                RaisePropertyChanged("Msg");
+            }
+        }
+
+        /// <summary>
+        /// Backs BtnHide despite its name, and each set raises "BtnHide" even when the value is
+        /// unchanged.
+        /// </summary>
+        private Visibility visibility;
+        public Visibility BtnHide
+        {
+            get { return visibility; }
+            set
+            {
+                visibility = value;
+                RaisePropertyChanged("BtnHide");
+            }
+        }
+    }
+}

@@ -1,0 +1,42 @@
+/*
+ * Points CommonServiceLocator at MVVM Light's default SimpleIoc container, registers MainViewModel
+ * there and exposes it to bindings through Main.
+ */
+using CommonServiceLocator;
+using GalaSoft.MvvmLight.Ioc;
+
+namespace Duplicator.ViewModel
+{
+    /// <summary>
+    /// This class contains static references to all the view models in the
+    /// application and provides an entry point for the bindings.
+    /// </summary>
+    public class ViewModelLocator
+    {
+        /// <summary>
+        /// Initializes a new instance of the ViewModelLocator class.
+        /// </summary>
+        public ViewModelLocator()
+        {
+            ServiceLocator.SetLocatorProvider(() => SimpleIoc.Default);
+
+            SimpleIoc.Default.Register<MainViewModel>();
+        }
+
+        /// <summary>
+        /// Gets the Main property.
+        /// </summary>
+        public MainViewModel Main
+        {
+            get
+            {
+                // SimpleIoc returns the same cached MainViewModel on every get without a key.
+                return ServiceLocator.Current.GetInstance<MainViewModel>();
+            }
+        }
+
+        public static void Cleanup()
+        {
+        }
+    }
+}
