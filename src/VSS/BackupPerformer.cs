@@ -462,9 +462,10 @@ namespace Duplicator.VSS
                                                 }
 
                                                 // Turns the bitmap into alternating runs. A run is
-                                                // added only when the other kind of cluster ends it:
-                                                // the bits 1,1,0,0,0,1,0 give {used 2}, {free 3},
-                                                // {used 1} and totalallocationCount 3. Only used
+                                                // added when the other kind of cluster ends it, and
+                                                // a used run still open at the end after the loop:
+                                                // the bits 1,1,0,0,0,1,1 give {used 2}, {free 3},
+                                                // {used 2} and totalallocationCount 4. Only used
                                                 // runs count towards the total.
                                                 for (int i = 0; i < bitmapObj.Buffer.Length; i++)
                                                 {
@@ -495,6 +496,16 @@ namespace Duplicator.VSS
                                                             allocationCount = 0;
                                                         }
                                                     }
+                                                }
+                                                // A used run still open at the end of the bitmap has no cluster after it to end it,
+                                                // so it is added here.
+                                                if (allocationCount > 0)
+                                                {
+                                                    BitmapInfo allBitmapInfo = new BitmapInfo();
+                                                    allBitmapInfo.allocateStatus = true;
+                                                    allBitmapInfo.allocateCount = allocationCount;
+                                                    bitmapInfos.Add(allBitmapInfo);
+                                                    totalallocationCount += allocationCount;
                                                 }
 
                                                 //get allocated cluster size (byte)
@@ -829,9 +840,8 @@ namespace Duplicator.VSS
                                                 safeFileHandle2.Dispose();
                                             }
 
-                                            // Same run-length pass as the MBR branch: a run is
-                                            // flushed into bitmapInfos only when a cluster of the
-                                            // other kind ends it.
+                                            // Same run-length pass as the MBR branch, with the
+                                            // last used run added after the loop.
                                             for (int i = 0; i < bitmapObj.Buffer.Length; i++)
                                             {
                                                 if (bitmapObj.Buffer[i] == true)
@@ -859,6 +869,16 @@ namespace Duplicator.VSS
                                                         allocationCount = 0;
                                                     }
                                                 }
+                                            }
+                                            // A used run still open at the end of the bitmap has no cluster after it to end it,
+                                            // so it is added here.
+                                            if (allocationCount > 0)
+                                            {
+                                                BitmapInfo allBitmapInfo = new BitmapInfo();
+                                                allBitmapInfo.allocateStatus = true;
+                                                allBitmapInfo.allocateCount = allocationCount;
+                                                bitmapInfos.Add(allBitmapInfo);
+                                                totalallocationCount += allocationCount;
                                             }
 
                                             // Used clusters times cluster size, in bytes; this
@@ -1313,8 +1333,8 @@ namespace Duplicator.VSS
                             bitmapObj = fileSystemDeviceWrapper.FileSystemGetVolumeBitmap(0);
                         }
 
-                        // Same run-length pass: a run is flushed only when a cluster of the other
-                        // kind ends it, and only used runs add to totalallocationCount.
+                        // Same run-length pass, with the last used run added after the loop; only
+                        // used runs add to totalallocationCount.
                         for (int i = 0; i < bitmapObj.Buffer.Length; i++)
                         {
                             if (bitmapObj.Buffer[i] == true)
@@ -1342,6 +1362,16 @@ namespace Duplicator.VSS
                                     allocationCount = 0;
                                 }
                             }
+                        }
+                        // A used run still open at the end of the bitmap has no cluster after it to end it,
+                        // so it is added here.
+                        if (allocationCount > 0)
+                        {
+                            BitmapInfo allBitmapInfo = new BitmapInfo();
+                            allBitmapInfo.allocateStatus = true;
+                            allBitmapInfo.allocateCount = allocationCount;
+                            bitmapInfos.Add(allBitmapInfo);
+                            totalallocationCount += allocationCount;
                         }
 
                         totalallocationSectors = (ulong)totalallocationCount * (ulong)srcVol.BytePerCluster;

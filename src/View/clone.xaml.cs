@@ -14,5 +14,9 @@ public partial class Clone : UserControl
     public Clone()
     {
         InitializeComponent();
+        ddlSourceDisk.SelectionChanged += (s, e) => (DataContext as ViewModel.CloneViewModel)?.SourceDiskChangeCommand.Execute(null);
+        ddlTargetDisk.SelectionChanged += (s, e) => (DataContext as ViewModel.CloneViewModel)?.TargetDiskChangeCommand.Execute(null);
+        chkShrink.Checked += (s, e) => (DataContext as ViewModel.CloneViewModel)?.ShrinkCheckedCommand.Execute(null);
+        chkShrink.Unchecked += (s, e) => (DataContext as ViewModel.CloneViewModel)?.ShrinkUncheckedCommand.Execute(null);
     }
 }

@@ -14,5 +14,6 @@ public partial class Recovery : UserControl
     public Recovery()
     {
         InitializeComponent();
+        ddlTargetDisk.SelectionChanged += (s, e) => (DataContext as ViewModel.RecoveryViewModel)?.TargetDiskChangeCommand.Execute(null);
     }
 }

@@ -18,9 +18,7 @@ using System.Windows.Threading;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using DiskAccessLibrary;
-using DiskAccessLibrary.LogicalDiskManager;
 using DiskAccessLibrary.Win32;
-using DiskAccessLibrary.FileSystems.NTFS;
 using System.Linq;
 using Microsoft.Win32;
 using Duplicator.LogicCore;
@@ -29,7 +27,6 @@ using Duplicator.Models;
 using Duplicator.VSS;
 using System.IO;
 using Duplicator.Helpers;
-using Duplicator.Native;
 
 namespace Duplicator.ViewModel
 {

@@ -35,6 +35,16 @@ namespace Duplicator.ViewModel
             }
         }
 
+        /// <summary>
+        /// The texts that the views bind as Strings[...].
+        /// </summary>
+        public System.Collections.Generic.Dictionary<string, string> Strings { get; } = new System.Collections.Generic.Dictionary<string, string>
+        {
+            ["Disk_Refresh"] = "Refresh", ["Disk_Clone"] = "Disk Clone", ["Confirm"] = "Confirm",
+            ["Shrink_Shutdown"] = "The source disk has been shrunk. Shut down the PC now?", ["RedultShrink"] = "Shrink Result",
+            ["Shrink_Complete"] = "The source disk has been shrunk.", ["Setting_UpdateDetail"] = "Release Note"
+        };
+
         public static void Cleanup()
         {
         }
