@@ -114,20 +114,9 @@ namespace Duplicator.VSS
                             continue;
                         }
 
-                        bool raw, volume;
-                        if (gpt)
-                        {
-                            raw = entry.Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || entry.Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID
-                                || (entry.Gpt.PartitionType == Constants.PARTITION_MSR_GUID && "NVME".Equals(_sourceInfo.BusType));
-                            volume = entry.Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID && deviceCount < _sourceInfo.mountDevice.Count;
-                        }
-                        else
-                        {
-                            raw = systemIndex > r || entry.Mbr.PartitionType == Constants.PARTITION_MBR_RECOVERY;
-                            volume = systemIndex <= r && deviceCount < _sourceInfo.mountDevice.Count;
-                        }
-
-                        if (raw)
+                        RecoveryPerformer.Pieces(gpt, r, systemIndex, entry.Mbr.PartitionType, entry.Gpt.PartitionType, _sourceInfo.BusType, deviceCount < _sourceInfo.mountDevice.Count,
+                            out bool raw, out bool volume, out bool rawInPlace);
+                        if (raw || rawInPlace)
                         {
                             Copy(readDisk, entry.StartingOffset, writeDisk, entry.StartingOffset, entry.PartitionLength, 0);
                         }

@@ -124,21 +124,8 @@ namespace Duplicator.VSS
                             dropped.Add(entry.StartingOffset);
                         }
 
-                        // The same choice of pieces, in the same order, as BackupPerformer made.
-                        bool raw, volume, rawInPlace = false;
-                        if (gpt)
-                        {
-                            raw = entry.GptType == Constants.PARTITION_SYSTEM_GUID || entry.GptType == Constants.PARTITION_RECOVERY_GUID
-                                || (entry.GptType == Constants.PARTITION_MSR_GUID && "NVME".Equals(_imageHeader.busType));
-                            volume = entry.GptType == Constants.PARTITION_BASIC_DATA_GUID && deviceCount < _imageHeader.mountDevices.Count;
-                        }
-                        else
-                        {
-                            raw = systemIndex > r;
-                            volume = systemIndex <= r && deviceCount < _imageHeader.mountDevices.Count;
-                            // Written at the current image position, which does not move past it.
-                            rawInPlace = systemIndex <= r && entry.MbrType == Constants.PARTITION_MBR_RECOVERY;
-                        }
+                        Pieces(gpt, r, systemIndex, entry.MbrType, entry.GptType, _imageHeader.busType, deviceCount < _imageHeader.mountDevices.Count,
+                            out bool raw, out bool volume, out bool rawInPlace);
 
                         if (raw)
                         {
@@ -183,6 +170,29 @@ namespace Duplicator.VSS
                 {
                     RecoveryFinished?.Invoke();
                 }
+            }
+        }
+
+        /// <summary>
+        /// The pieces that BackupPerformer writes for table slot r, in this order: a raw copy that
+        /// moves the image position on, the used clusters of the next mounted volume (volumeLeft:
+        /// one is still unpaired), and, for an MBR recovery type at or after the system index, a
+        /// raw copy at the current image position that does not move it.
+        /// </summary>
+        internal static void Pieces(bool gpt, int r, int systemIndex, byte mbrType, Guid gptType, string busType, bool volumeLeft, out bool raw, out bool volume, out bool rawInPlace)
+        {
+            if (gpt)
+            {
+                raw = gptType == Constants.PARTITION_SYSTEM_GUID || gptType == Constants.PARTITION_RECOVERY_GUID
+                    || (gptType == Constants.PARTITION_MSR_GUID && "NVME".Equals(busType));
+                volume = gptType == Constants.PARTITION_BASIC_DATA_GUID && volumeLeft;
+                rawInPlace = false;
+            }
+            else
+            {
+                raw = systemIndex > r;
+                volume = systemIndex <= r && volumeLeft;
+                rawInPlace = systemIndex <= r && mbrType == Constants.PARTITION_MBR_RECOVERY;
             }
         }
 
