@@ -652,6 +652,10 @@ namespace Duplicator.ViewModel
                         shrinkSize = (long)(sourceOSSpace - Math.Ceiling(sourceOSUsedSpace * 1.50)) / 1024 / 1024;
                         utils.shrinkDiskSize(_sourceInfo.diskItem.diskValue, shrinkSize);
                     }
+                    // As in Clone, the layout is reread so the header carries the new partition
+                    // sizes, and the shrunk size is stored on the C: volume for Recovery.
+                    _sourceInfo.diskLayout = utils.getDiskPartition(_sourceInfo.diskItem.diskValue);
+                    _sourceInfo.mountDevice.Find(m => m.volumeName == "C:").volumeSizeShrinked = Help.DriveTotalBytes("C:");
                 }
                 else
                     return;

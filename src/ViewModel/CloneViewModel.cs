@@ -40,7 +40,8 @@ namespace Duplicator.ViewModel
         /// </summary>
         bool cloneBigToSmall = false;
         /// <summary>
-        /// Set true only on the smaller-target path in StartClone and passed to ClonePerformer.
+        /// Set true only on the smaller-target path in StartClone and passed to ClonePerformer;
+        /// ShrinkCheck clears it with cloneBigToSmall for each new target.
         /// </summary>
         bool justCloneOS = false;
         /// <summary>
@@ -787,10 +788,11 @@ namespace Duplicator.ViewModel
     //檢查磁碟是否需要裁減系統磁碟
     private bool ShrinkCheck()
     {
-        // Returns false without touching cloneBigToSmall, so the earlier value remains.
+        // Returns false without touching cloneBigToSmall or justCloneOS, so the earlier values remain.
         if ((sourceDisk == null))
             return false;
         cloneBigToSmall = false;
+        justCloneOS = false;
         // Sizes are compared in whole GiB after integer division, so disks that differ by less
         // than a GiB count as equal: 500.9 GiB and 500.2 GiB both become 500.
         long sourceDiskSize = ((long)(sourceDisk.Size)) / 1024 / 1024 / 1024;

@@ -127,6 +127,7 @@ namespace Duplicator.ViewModel
                 // turns the URI back into a file path for Process.
                 Uri ur = new Uri(AppDomain.CurrentDomain.BaseDirectory + "/ReadMe/UserManual.pdf", UriKind.RelativeOrAbsolute);
                 process.StartInfo.FileName = ur.LocalPath;
+                process.StartInfo.UseShellExecute = true;
                 // Process.Start opens the PDF through its shell association, and WaitForExit then
                 // blocks the calling thread until that process ends. Errors go only to the
                 // console.

@@ -47,7 +47,7 @@ namespace Duplicator.ViewModel
         private ulong _bytesCopiedSoFar;
         /// <summary>
         /// Per-run flags: ShrinkCheck sets cloneBigToSmall, justCloneOS and isNeededResize, while
-        /// EnableUI clears only cloneBigToSmall and isNeededResize.
+        /// EnableUI clears all three.
         /// </summary>
         private bool cloneBigToSmall = false;
         private bool isNeededResize = false;
@@ -431,6 +431,7 @@ namespace Duplicator.ViewModel
             StartEnable = true;
             CancelEnable = false;
             cloneBigToSmall = false;
+            justCloneOS = false;
             isNeededResize = false;
             _currentProgress = 0;
             BigToSmallVisibility = Visibility.Hidden;
@@ -567,6 +568,7 @@ namespace Duplicator.ViewModel
             // is larger than the whole target.
             SourceDetail = "";
             cloneBigToSmall = false;
+            justCloneOS = false;
 
             SourceDetail = "Capacity : " + Help.GetSizeString(imageHeader.diskSize) + " \r";
 
