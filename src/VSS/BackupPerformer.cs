@@ -171,7 +171,9 @@ namespace Duplicator.VSS
             HadError = false;
             HasBeenCanceled = false;
             _sourceDiskInfo = sourceDiskInfo;
-            _targetPath = targetPath;
+            // The image path must end in ".img", so that its header gets a name of its own
+            // (backup.bin becomes backup.bin.img, with the header backup.bin_partition.img).
+            _targetPath = targetPath.EndsWith(".img") ? targetPath : targetPath + ".img";
             _usedShrink = usedShrink;
 
             // Logs go to a Log folder under the application base directory. The file name is
@@ -188,8 +190,8 @@ namespace Duplicator.VSS
 
             logText += "Duplicator Disk Backup " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + " \n";
             logText += "Source disk: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).Description + ", S/N: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).SerialNumber + " \n";
-            logText += "Target path: " + targetPath + "  \n";
-            logText += string.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).Size), Help.GetSizeString(((DiskAccessLibrary.Disk)(PhysicalDisk)sourceDiskInfo.physicalDisk).TotalSectors), Help.GetSizeString(((DiskAccessLibrary.Disk)(PhysicalDisk)sourceDiskInfo.physicalDisk).BytesPerSector));
+            logText += "Target path: " + _targetPath + "  \n";
+            logText += string.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).Size), ((DiskAccessLibrary.Disk)(PhysicalDisk)sourceDiskInfo.physicalDisk).TotalSectors, ((DiskAccessLibrary.Disk)(PhysicalDisk)sourceDiskInfo.physicalDisk).BytesPerSector);
             // The same Signature value is labelled as a GUID for GPT disks and as a signature for
             // MBR disks.
             if (sourceDiskInfo.diskLayout.PartitionStyle == PartitionStyle.GPT)
@@ -637,7 +639,8 @@ namespace Duplicator.VSS
                                     {
                                         // Recovery-type partitions at or after the system index
                                         // are copied raw at the current ImageOffset, after any
-                                        // volume data written above.
+                                        // volume data written above, and the image moves past
+                                        // them.
                                         readReqeust = 1024 * 1024; //read sector count
 
                                         using (RawDiskIO readDisk = new RawDiskIO(readBuffer))
@@ -664,6 +667,7 @@ namespace Duplicator.VSS
                                                 offset += readReqeust;
                                             }
                                         }
+                                        ImageOffset += srcPartialLength;
                                     }
                                 }
                             }
@@ -1230,8 +1234,7 @@ namespace Duplicator.VSS
             // Copies srcPartialLength bytes from srcOffset of the physical disk into a new file at
             // targetPath, using the shared-buffer loop from PerformBackup; readSectors is counted
             // in the same units as srcPartialLength. Errors during copying are printed and
-            // swallowed, so callers never learn that a copy stopped, while errors while opening
-            // propagate.
+            // passed on to the caller, as errors while opening are.
             int readSectors = 1024 * 1024; //read sector count
 
             byte[] readBuffer = new byte[1024 * 1024];
@@ -1274,7 +1277,7 @@ namespace Duplicator.VSS
                     catch (Exception e)
                     {
                         Console.WriteLine("Error Message : " + e.Message);
-                        return;
+                        throw;
                     }
                 }
             }

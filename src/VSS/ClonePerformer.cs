@@ -115,8 +115,8 @@ namespace Duplicator.VSS
                         }
 
                         RecoveryPerformer.Pieces(gpt, r, systemIndex, entry.Mbr.PartitionType, entry.Gpt.PartitionType, _sourceInfo.BusType, deviceCount < _sourceInfo.mountDevice.Count,
-                            out bool raw, out bool volume, out bool rawInPlace);
-                        if (raw || rawInPlace)
+                            out bool raw, out bool volume, out bool rawAfterVolume);
+                        if (raw || rawAfterVolume)
                         {
                             Copy(readDisk, entry.StartingOffset, writeDisk, entry.StartingOffset, entry.PartitionLength, 0);
                         }

@@ -125,7 +125,7 @@ namespace Duplicator.VSS
                         }
 
                         Pieces(gpt, r, systemIndex, entry.MbrType, entry.GptType, _imageHeader.busType, deviceCount < _imageHeader.mountDevices.Count,
-                            out bool raw, out bool volume, out bool rawInPlace);
+                            out bool raw, out bool volume, out bool rawAfterVolume);
 
                         if (raw)
                         {
@@ -146,9 +146,13 @@ namespace Duplicator.VSS
                             imageOffset += (long)device.bitmapAllocated;
                             deviceCount++;
                         }
-                        if (rawInPlace && write)
+                        if (rawAfterVolume)
                         {
-                            CopyImage(image, imageOffset, writeDisk, entry.StartingOffset, entry.PartitionLength, 0);
+                            if (write)
+                            {
+                                CopyImage(image, imageOffset, writeDisk, entry.StartingOffset, entry.PartitionLength, 0);
+                            }
+                            imageOffset += entry.PartitionLength;
                         }
                     }
 
@@ -177,22 +181,22 @@ namespace Duplicator.VSS
         /// The pieces that BackupPerformer writes for table slot r, in this order: a raw copy that
         /// moves the image position on, the used clusters of the next mounted volume (volumeLeft:
         /// one is still unpaired), and, for an MBR recovery type at or after the system index, a
-        /// raw copy at the current image position that does not move it.
+        /// raw copy after the volume data that moves the image position on as well.
         /// </summary>
-        internal static void Pieces(bool gpt, int r, int systemIndex, byte mbrType, Guid gptType, string busType, bool volumeLeft, out bool raw, out bool volume, out bool rawInPlace)
+        internal static void Pieces(bool gpt, int r, int systemIndex, byte mbrType, Guid gptType, string busType, bool volumeLeft, out bool raw, out bool volume, out bool rawAfterVolume)
         {
             if (gpt)
             {
                 raw = gptType == Constants.PARTITION_SYSTEM_GUID || gptType == Constants.PARTITION_RECOVERY_GUID
                     || (gptType == Constants.PARTITION_MSR_GUID && "NVME".Equals(busType));
                 volume = gptType == Constants.PARTITION_BASIC_DATA_GUID && volumeLeft;
-                rawInPlace = false;
+                rawAfterVolume = false;
             }
             else
             {
                 raw = systemIndex > r;
                 volume = systemIndex <= r && volumeLeft;
-                rawInPlace = systemIndex <= r && mbrType == Constants.PARTITION_MBR_RECOVERY;
+                rawAfterVolume = systemIndex <= r && mbrType == Constants.PARTITION_MBR_RECOVERY;
             }
         }
 

@@ -27,10 +27,10 @@ namespace Duplicator.Tests
         void GptSystemDisk() => disks.Gpt(0, 6 * MiB, (DiskFiles.Esp, 1 * MiB, MiB / 2), (DiskFiles.BasicData, 3 * MiB / 2, 2 * MiB), (DiskFiles.BasicData, 7 * MiB / 2, 2 * MiB));
 
         /// <summary>Runs BackupPerformer as BackupViewModel starts it, on the system disk.</summary>
-        string Backup()
+        string Backup(string name = "backup.img")
         {
             DiskInfo source = utils.getDiskInfos("System").Single();
-            string path = Path.Combine(disks.Folder, "backup.img");
+            string path = Path.Combine(disks.Folder, name);
             var performer = new BackupPerformer(source, path, false);
             Exception failure = null;
             performer.BackupFailed += e => failure = e;
@@ -84,11 +84,14 @@ namespace Duplicator.Tests
             Assert.Equal(2, utils.getDiskInfos("Disk").Count);
         }
 
-        [Fact]
-        public void BackupWritesThePackedImageAndItsHeader()
+        [Theory]
+        [InlineData("backup.img")]
+        [InlineData("backup.bin")]
+        public void BackupWritesThePackedImageAndItsHeader(string name)
         {
             MbrSystemDisk();
-            string path = Backup();
+            // A name without ".img" gets it, so the header does not overwrite the image.
+            string path = Backup(name) + (name.EndsWith(".img") ? "" : ".img");
             byte[] image = File.ReadAllBytes(path);
             // First sector, the raw recovery partition, then C:'s used clusters (all of them here).
             Assert.Equal(512 + MiB / 2 + 2 * MiB, image.Length);
@@ -100,6 +103,23 @@ namespace Duplicator.Tests
             Assert.Equal(2, header.mbrPartition.PartitionCount);
             Assert.Equal(2 * MiB, (long)header.mountDevices.Single().bitmapAllocated);
             Assert.Equal(DiskFiles.Crc(image, 0, 512), header.imageCrc32);
+        }
+
+        [Fact]
+        public void OneByOneBackupWritesEachPartitionToItsOwnFile()
+        {
+            MbrSystemDisk();
+            string path = Path.Combine(disks.Folder, "backup.img");
+            var performer = new BackupPerformer(utils.getDiskInfos("System").Single(), path, false);
+            performer.BackupedSectorsOfItem += (total, block) => { };
+            performer.BackupPartitionCount += (current, total) => { };
+            performer.PerformBackupOneByOne();
+            Assert.False(performer.HadError);
+            Assert.Equal(disks.Read(0, 0, 512), File.ReadAllBytes(Path.Combine(disks.Folder, "backup_mbr.img")));
+            Assert.Equal(disks.Read(0, MiB, MiB / 2), File.ReadAllBytes(Path.Combine(disks.Folder, "backup_0.img")));
+            // C:'s clusters are all in use, up to its last one.
+            Assert.Equal(disks.Read(0, 3 * MiB / 2, 2 * MiB), File.ReadAllBytes(Path.Combine(disks.Folder, "backup_1.img")));
+            Assert.Equal(2 * MiB, (long)utils.recoveryPartitionToImage(path).mountDevices.Single().bitmapAllocated);
         }
 
         [Fact]
@@ -122,11 +142,14 @@ namespace Duplicator.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void RecoveryWritesThePartitionsBack(bool gpt)
+        [InlineData("mbr")]
+        [InlineData("gpt")]
+        [InlineData("mbr, recovery partitions after C:")]
+        public void RecoveryWritesThePartitionsBack(string disk)
         {
-            if (gpt) GptSystemDisk(); else MbrSystemDisk();
+            bool gpt = disk == "gpt";
+            if (gpt) GptSystemDisk(); else if (disk == "mbr") MbrSystemDisk();
+            else disks.Mbr(0, 4 * MiB, (0x07, 1 * MiB, 1 * MiB), (0x27, 2 * MiB, MiB / 2), (0x27, 5 * MiB / 2, MiB / 2));
             long size = new FileInfo(disks.Path(0)).Length;
             disks.Blank(1, size);
             Recovery(Backup());
