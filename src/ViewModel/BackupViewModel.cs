@@ -719,7 +719,15 @@ namespace Duplicator.ViewModel
             catch (Exception ex)
             {
                 // Exceptions from building the performer or from the run surface here as a message
-                // box.
+                // box, after the running flag, the timing and the UI are reset and a shrunk source
+                // is extended back.
+                _isRunning = false;
+                Application.Current.Properties["IsRunning"] = _isRunning;
+                _stopwatch?.Stop();
+                _dispatcherTimer?.Stop();
+                EnableUI();
+                if (shrinkSize > 0)
+                    utils.extendSourceDiskSize(_sourceInfo.diskItem.diskValue);
                 await Msg.Info("Error Message : " + ex.Message, false);
 
             }
@@ -788,7 +796,8 @@ namespace Duplicator.ViewModel
         private async void CancelClone()
         {
             var message = await Msg.Question("Are you sure you want to cancel ? ", false);
-            if (message)
+            // The performer is null when the backup ended while the question was open.
+            if (message && _backupPerformer != null)
             {
                 if (_backupPerformer.IsRunning)
                 {

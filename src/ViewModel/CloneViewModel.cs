@@ -817,7 +817,7 @@ namespace Duplicator.ViewModel
     {
 
         //source check
-        if ((SelectedSourceDisk == null))
+        if ((SelectedSourceDisk == null) || (sourceDisk == null))
             return;
         //target check
         if ((SelectedTargetDisk == null))
@@ -1027,7 +1027,15 @@ namespace Duplicator.ViewModel
         catch (System.Exception ex)
         {
             // Any exception, including one from InitialPartition or the performer setup, is shown
-            // to the user as a message.
+            // to the user as a message, after the running flag, the timing and the UI are reset
+            // and a shrunk source is extended back.
+            _isRunning = false;
+            System.Windows.Application.Current.Properties["IsRunning"] = _isRunning;
+            _stopwatch?.Stop();
+            _dispatcherTimer?.Stop();
+            EnableUI();
+            if (isNeedShrink)
+                utils.extendSourceDiskSize(_sourceInfo.diskItem.diskValue);
             await Msg.Info("Error Message : " + ex.Message, false);
         }
     }
@@ -1096,7 +1104,8 @@ namespace Duplicator.ViewModel
         // handlers are detached. Each removal matches the handler added earlier because delegates
         // with the same target and method are equal.
         bool isCancel = await Msg.Question("Are you sure you want to cancel ? ", false);
-        if (isCancel)
+        // The performer is null when the clone ended while the question was open.
+        if (isCancel && _backupPerformer != null)
         {
             if (_backupPerformer.IsRunning)
                 await _backupPerformer.CancelAsync();

@@ -118,21 +118,23 @@ namespace Duplicator.ViewModel
             await LogicCore.Msg.AboutInfo.ReleaseNote();
         }
 
-        private void Help()
+        private async void Help()
         {
             try
             {
-                Process process = new Process();
-                // The manual is ReadMe/UserManual.pdf under the application folder. LocalPath
-                // turns the URI back into a file path for Process.
-                Uri ur = new Uri(AppDomain.CurrentDomain.BaseDirectory + "/ReadMe/UserManual.pdf", UriKind.RelativeOrAbsolute);
-                process.StartInfo.FileName = ur.LocalPath;
-                process.StartInfo.UseShellExecute = true;
-                // Process.Start opens the PDF through its shell association, and WaitForExit then
-                // blocks the calling thread until that process ends. Errors go only to the
-                // console.
-                process.Start();
-                process.WaitForExit();
+                using (Process process = new Process())
+                {
+                    // The manual is ReadMe/UserManual.pdf under the application folder. LocalPath
+                    // turns the URI back into a file path for Process.
+                    Uri ur = new Uri(AppDomain.CurrentDomain.BaseDirectory + "/ReadMe/UserManual.pdf", UriKind.RelativeOrAbsolute);
+                    process.StartInfo.FileName = ur.LocalPath;
+                    process.StartInfo.UseShellExecute = true;
+                    // Process.Start opens the PDF through its shell association, and the wait for
+                    // that process to end leaves the UI thread free; the process is disposed after
+                    // it. Errors go only to the console.
+                    process.Start();
+                    await process.WaitForExitAsync();
+                }
             }
             catch (Exception ex)
             {

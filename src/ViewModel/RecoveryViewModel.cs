@@ -74,7 +74,7 @@ namespace Duplicator.ViewModel
         private ulong sourceOSSpaceShrinked = 0;
 
         /// <summary>
-        /// Set when the image records a shrunk OS size; only InitialView clears it.
+        /// Set when the image records a shrunk OS size; InitialView and each Start clear it.
         /// </summary>
         private bool shrinkUsed = false;
 
@@ -383,9 +383,10 @@ namespace Duplicator.ViewModel
             }
             else
             {
-                // A file name containing "partition" is cut at its last underscore and given
-                // ".img", so "D:\\img\\disk_partition1.img" becomes "D:\\img\\disk.img".
-                path = path.Contains("partition") ? path.Substring(0, path.LastIndexOf("_")) + ".img" : path;
+                // A file name containing "_partition" is cut at its last underscore and given
+                // ".img", so "D:\\img\\disk_partition1.img" becomes "D:\\img\\disk.img"; folder
+                // names are not looked at.
+                path = Path.GetFileName(path).Contains("_partition") ? path.Substring(0, path.LastIndexOf("_")) + ".img" : path;
                 SelectedPath = path;
                 // Only the display text is shortened, to 26 characters plus " ....."; SelectedPath
                 // keeps the full path.
@@ -569,6 +570,8 @@ namespace Duplicator.ViewModel
             SourceDetail = "";
             cloneBigToSmall = false;
             justCloneOS = false;
+            isNeededResize = false;
+            sourceTotalUsedSpace = sourceOSSpace = sourceOSUsedSpace = sourceOSSpaceShrinked = 0;
 
             SourceDetail = "Capacity : " + Help.GetSizeString(imageHeader.diskSize) + " \r";
 
@@ -711,9 +714,10 @@ namespace Duplicator.ViewModel
 
             // Same trimming as in SelectedSourcePath, so a partition file name resolves to its
             // base image.
-            SelectedPath = SelectedPath.Contains("partition") ? SelectedPath.Substring(0, SelectedPath.LastIndexOf("_")) + ".img" : SelectedPath;
+            SelectedPath = Path.GetFileName(SelectedPath).Contains("_partition") ? SelectedPath.Substring(0, SelectedPath.LastIndexOf("_")) + ".img" : SelectedPath;
 
             isNeedShrink = false;
+            shrinkUsed = false;
 
             // ShrinkCheck reads targetDisk and _targetInfo.physicalDisk, which are both set
             // earlier in this method.
@@ -835,7 +839,12 @@ namespace Duplicator.ViewModel
             catch (Exception e)
             {
                 // Exceptions from partition setup, from building the performer or from the run end
-                // up here as a message.
+                // up here as a message, after the running flag, the timing and the UI are reset.
+                _isRunning = false;
+                Application.Current.Properties["IsRunning"] = _isRunning;
+                _stopwatch?.Stop();
+                _dispatcherTimer?.Stop();
+                EnableUI();
                 await Msg.Info("Error Message : " + e.Message);
             }
         }
@@ -877,8 +886,8 @@ namespace Duplicator.ViewModel
             _stopwatch.Start();
             _dispatcherTimer.Start();
 
-            // PerformBackup runs on a pool thread. If it throws, the running flag stays true and
-            // the exception surfaces at StartClone's await.
+            // PerformBackup runs on a pool thread. If it throws, the exception surfaces at
+            // StartClone's await, whose catch clears the running flag.
             await Task.Run(() =>
             {
                 Status = "Performing recovery ...";
@@ -894,7 +903,8 @@ namespace Duplicator.ViewModel
 
         private async void CancelClone()
         {
-            if (await Msg.Question("Are you sure you want to cancel ? "))
+            // The performer is null when the run ended while the question was open.
+            if (await Msg.Question("Are you sure you want to cancel ? ") && _recoveryPerformer != null)
             {
                 // A running performer is canceled and awaited; otherwise its four handlers are
                 // detached.
