@@ -195,7 +195,7 @@ namespace Duplicator.ViewModel
         /// Created for each clone run in StartClone and set to null once the outcome has been
         /// shown.
         /// </summary>
-        private ClonePerformer _backupPerformer;
+        private ClonePerformer _clonePerformer;
         private DispatcherTimer _dispatcherTimer;
         private Stopwatch _stopwatch;
         private DateTime _startTime;
@@ -440,12 +440,12 @@ namespace Duplicator.ViewModel
     /// <summary>
     /// ProgresslVisibility
     /// </summary>
-    private System.Windows.Visibility progresslVisibility = new System.Windows.Visibility();
+    private Visibility progresslVisibility = new Visibility();
     /// <summary>
     /// The backing field starts as new Visibility(), the enum value 0, which is Visibility.Visible.
     /// InitialView hides the bar, and DisableUI shows it again when a clone starts.
     /// </summary>
-    public System.Windows.Visibility ProgresslVisibility
+    public Visibility ProgresslVisibility
     {
         get { return progresslVisibility; }
         set
@@ -458,11 +458,11 @@ namespace Duplicator.ViewModel
     /// <summary>
     /// StarVisibility
     /// </summary>
-    private System.Windows.Visibility _startVisibility = new System.Windows.Visibility();
+    private Visibility _startVisibility = new Visibility();
     /// <summary>
     /// Its backing field also defaults to Visibility.Visible, and EnableUI keeps it that way.
     /// </summary>
-    public System.Windows.Visibility StartVisibility
+    public Visibility StartVisibility
     {
         get { return _startVisibility; }
         set
@@ -475,12 +475,12 @@ namespace Duplicator.ViewModel
     /// <summary>
     /// ShrinklVisibility
     /// </summary>
-    private System.Windows.Visibility shrinklVisibility;
+    private Visibility shrinklVisibility;
     /// <summary>
     /// Shown by InitialTargetDiskInfo only when isNeedShrink is true; in that state Start stays off
     /// until the shrink box is ticked.
     /// </summary>
-    public System.Windows.Visibility ShrinklVisibility
+    public Visibility ShrinklVisibility
     {
         get { return shrinklVisibility; }
         set
@@ -494,11 +494,11 @@ namespace Duplicator.ViewModel
     /// <summary>
     /// BigToSmallVisibility
     /// </summary>
-    private System.Windows.Visibility bigToSmallVisibility;
+    private Visibility bigToSmallVisibility;
     /// <summary>
     /// Shown whenever ShrinkCheck found the target to be the smaller disk.
     /// </summary>
-    public System.Windows.Visibility BigToSmallVisibility
+    public Visibility BigToSmallVisibility
     {
         get { return bigToSmallVisibility; }
         set
@@ -559,11 +559,11 @@ namespace Duplicator.ViewModel
         TargetDiskEnable = true;
         RefreshEnable = true;
         StartEnable = true;
-        StartVisibility = System.Windows.Visibility.Visible;
+        StartVisibility = Visibility.Visible;
         CancelEnable = false;
         _currentProgress = 0;
-        ShrinklVisibility = System.Windows.Visibility.Hidden;
-        BigToSmallVisibility = System.Windows.Visibility.Hidden;
+        ShrinklVisibility = Visibility.Hidden;
+        BigToSmallVisibility = Visibility.Hidden;
         ShrinklEnable = true;
         RaisePropertyChanged("CurrentProgressString");
     }
@@ -578,7 +578,7 @@ namespace Duplicator.ViewModel
         StartEnable = false;
         ShrinklEnable = false;
         CancelEnable = true;
-        ProgresslVisibility = System.Windows.Visibility.Visible;
+        ProgresslVisibility = Visibility.Visible;
         _bytesCopiedSoFar = 0;
     }
     //Source 磁碟改變時，取得磁碟資訊
@@ -590,7 +590,7 @@ namespace Duplicator.ViewModel
     private void TargetDiskChange()
     {
         // WPF reports index -1 when the combo box has no selection, and such a change is ignored.
-        if ((IndexTargetDisk < 0))
+        if (IndexTargetDisk < 0)
             return;
         InitialTargetDiskInfo();
     }
@@ -643,7 +643,7 @@ namespace Duplicator.ViewModel
         {
             sourceDisk = new PhysicalDisk(sindex);
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
 
         }
@@ -651,14 +651,14 @@ namespace Duplicator.ViewModel
         {
             targetDisk = new PhysicalDisk(tindex);
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
 
         }
         // EnableUI runs first so the target checks below can override its StartEnable and
         // visibility defaults.
         EnableUI();
-        ProgresslVisibility = System.Windows.Visibility.Hidden;
+        ProgresslVisibility = Visibility.Hidden;
         InitialSourceDiskInfo();
         InitialTargetDiskInfo();
 
@@ -668,12 +668,12 @@ namespace Duplicator.ViewModel
     private void InitialSourceDiskInfo()
     {
         // Returns silently when no source disk was found.
-        if ((_sourceInfo == null))
+        if (_sourceInfo == null)
             return;
         char sourceDiskLabel = 'C';
         // SourceDetail is built from lines joined with "\r": the capacity first, then one line per
         // mounted volume with its total and used size.
-        SourceDetail = ("Capacity : " + (Help.GetSizeString(_sourceInfo.physicalDisk.Size) + " \r"));
+        SourceDetail = "Capacity : " + Help.GetSizeString(_sourceInfo.physicalDisk.Size) + " \r";
         foreach (MountDevice mount in _sourceInfo.mountDevice)
         {
             //實體容量
@@ -685,10 +685,8 @@ namespace Duplicator.ViewModel
             // Half the free space, in MiB. For a 100 GiB volume with 40 GiB used, (60 GiB × 0.5) /
             // 1024 / 1024 gives 30720.
             mount.shrinkSize = (ulong)((mount.volumeSize - mount.volumeUsedSize) * 0.5) / 1024 / 1024;
-            SourceDetail = (SourceDetail
-            + (mount.volumeName + (" "
-            + ((mount.volumeSize == 0) ? "0" : Help.GetSizeString(((long)(mount.volumeSize)))) + (", Used space : "
-            + ((mount.volumeUsedSize == 0) ? "0" : Help.GetSizeString(((long)(mount.volumeUsedSize)))) + "\r"))));
+            SourceDetail += mount.volumeName + " " + (mount.volumeSize == 0 ? "0" : Help.GetSizeString((long)mount.volumeSize)) +
+            ", Used space : " + (mount.volumeUsedSize == 0 ? "0" : Help.GetSizeString((long)mount.volumeUsedSize)) + "\r";
             // Only the C: volume counts as the OS volume. If no mounted volume is C:, the fields
             // keep their earlier values.
             if (sourceDiskLabel == 'C')
@@ -705,11 +703,11 @@ namespace Duplicator.ViewModel
         //動態磁碟不允許複制
         if (_sourceInfo.diskLayout.PartitionStyle == PartitionStyle.MBR)
         {
-            for (int i = 0; (i < _sourceInfo.diskLayout.PartitionEntry.Length); i = (i + 1))
+            for (int i = 0; i < _sourceInfo.diskLayout.PartitionEntry.Length; i++)
             {
                 // An MBR partition type of 0x42, or a GPT partition type equal to
                 // PARTITION_LDM_GUID, marks the source as dynamic. The first match ends the scan.
-                if ((_sourceInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType == 0x42))
+                if (_sourceInfo.diskLayout.PartitionEntry[i].Mbr.PartitionType == 0x42)
                 {
                     isDynamicDisk = true;
                     return;
@@ -718,9 +716,9 @@ namespace Duplicator.ViewModel
         }
         else
         {
-            for (int i = 0; (i < _sourceInfo.diskLayout.PartitionEntry.Length); i = (i + 1))
+            for (int i = 0; i < _sourceInfo.diskLayout.PartitionEntry.Length; i++)
             {
-                if ((_sourceInfo.diskLayout.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_LDM_GUID))
+                if (_sourceInfo.diskLayout.PartitionEntry[i].Gpt.PartitionType == Constants.PARTITION_LDM_GUID)
                 {
                     isDynamicDisk = true;
                     return;
@@ -734,7 +732,7 @@ namespace Duplicator.ViewModel
     {
         // Returns when no target disks exist. Otherwise it reopens the selected disk, rebuilds
         // TargetDetail and recomputes the shrink and Start state.
-        if ((_targetDiskInfos.Count == 0))
+        if (_targetDiskInfos.Count == 0)
             return;
         _targetInfo = _targetDiskInfos[IndexTargetDisk];
         try
@@ -749,16 +747,14 @@ namespace Duplicator.ViewModel
             return;
         }
         _targetInfo.physicalDisk = targetDisk;
-        TargetDetail = ("Capacity : " + (Help.GetSizeString(_targetInfo.physicalDisk.Size) + " \r"));
+        TargetDetail = "Capacity : " + Help.GetSizeString(_targetInfo.physicalDisk.Size) + " \r";
         foreach (MountDevice mount in _targetDiskInfos[IndexTargetDisk].mountDevice)
         {
             //實體容量
-            long volSize = ((long)(Help.DriveTotalBytes(mount.volumeName)));
-            long volUsedSize = ((long)(Help.DriveUsedBytes(mount.volumeName)));
-            TargetDetail = (TargetDetail
-            + (mount.volumeName + (" "
-            + ((volSize == 0) ? "0" : Help.GetSizeString(volSize)) + (", Used space : "
-            + ((volUsedSize == 0) ? "0" : Help.GetSizeString(volUsedSize)) + "\r"))));
+            long volSize = (long)Help.DriveTotalBytes(mount.volumeName);
+            long volUsedSize = (long)Help.DriveUsedBytes(mount.volumeName);
+            TargetDetail += mount.volumeName + " " + (volSize == 0 ? "0" : Help.GetSizeString(volSize)) +
+            ", Used space : " + (volUsedSize == 0 ? "0" : Help.GetSizeString(volUsedSize)) + "\r";
 
         }
         // For USB targets the model name is read again through CysariaUtils; other bus types keep
@@ -770,18 +766,18 @@ namespace Duplicator.ViewModel
         // ShrinkCheck also sets cloneBigToSmall, which the visibility choice below depends on, so
         // it must run first.
         isNeedShrink = ShrinkCheck();
-        ShrinklVisibility = (isNeedShrink ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden);
+        ShrinklVisibility = isNeedShrink ? Visibility.Visible : Visibility.Hidden;
         ShrinklChecked = false;
         // Start stays disabled while a shrink is needed (until the shrink box is ticked) or while
         // _targetInfo.IsCysaria() is false.
         StartEnable = ((isNeedShrink || (_targetInfo.IsCysaria() == false)) ? false : true);
         if (cloneBigToSmall == true)
         {
-            BigToSmallVisibility = System.Windows.Visibility.Visible;
+            BigToSmallVisibility = Visibility.Visible;
         }
         else
         {
-            BigToSmallVisibility = System.Windows.Visibility.Hidden;
+            BigToSmallVisibility = Visibility.Hidden;
         }
         return;
     }
@@ -789,20 +785,20 @@ namespace Duplicator.ViewModel
     private bool ShrinkCheck()
     {
         // Returns false without touching cloneBigToSmall or justCloneOS, so the earlier values remain.
-        if ((sourceDisk == null))
+        if (sourceDisk == null)
             return false;
         cloneBigToSmall = false;
         justCloneOS = false;
         // Sizes are compared in whole GiB after integer division, so disks that differ by less
         // than a GiB count as equal: 500.9 GiB and 500.2 GiB both become 500.
-        long sourceDiskSize = ((long)(sourceDisk.Size)) / 1024 / 1024 / 1024;
-        long targetDiskSize = ((long)(targetDisk.Size)) / 1024 / 1024 / 1024;
-        if ((sourceDiskSize > targetDiskSize))
+        long sourceDiskSize = sourceDisk.Size / 1024 / 1024 / 1024;
+        long targetDiskSize = targetDisk.Size / 1024 / 1024 / 1024;
+        if (sourceDiskSize > targetDiskSize)
         {
             cloneBigToSmall = true;
             // A shrink is needed only when the C: volume's total bytes exceed the whole target,
             // for example a 400 GiB C: volume cloned to a 256 GiB target.
-            if (((long)(sourceOSSpace) > _targetInfo.physicalDisk.Size))
+            if ((long)sourceOSSpace > _targetInfo.physicalDisk.Size)
             {
                 return true;
             }
@@ -817,10 +813,10 @@ namespace Duplicator.ViewModel
     {
 
         //source check
-        if ((SelectedSourceDisk == null) || (sourceDisk == null))
+        if (SelectedSourceDisk == null || sourceDisk == null)
             return;
         //target check
-        if ((SelectedTargetDisk == null))
+        if (SelectedTargetDisk == null)
         {
             await Msg.Info("Destination disk not found.", false);
             return;
@@ -834,7 +830,7 @@ namespace Duplicator.ViewModel
             // is now, not as it was when selected.
             targetDisk = new PhysicalDisk(targetDiskIndex);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await Msg.Info("Destination disk not found, please refresh destination list.", false);
             return;
@@ -843,19 +839,19 @@ namespace Duplicator.ViewModel
         //check if same dirk
         CysariaUtils utils = new CysariaUtils();
         // Physical disk numbers are compared, so the same disk selected in both lists is caught.
-        if ((sourceDiskIndex == targetDiskIndex))
+        if (sourceDiskIndex == targetDiskIndex)
         {
             await Msg.Info("The source disk is the same with destination disk. Please check it.", false);
             return;
         }
         // The source must be the running system and the target must not be; both flags are read
         // from the DiskInfo lists by the bound indexes.
-        if ((_sourceDiskInfos[IndexSourceDisk].IsOnlineSystem == false))
+        if (_sourceDiskInfos[IndexSourceDisk].IsOnlineSystem == false)
         {
             await Msg.Info("The source disk is not an On-Line OS System. Please check it.", false);
             return;
         }
-        if ((_targetDiskInfos[IndexTargetDisk].IsOnlineSystem == true))
+        if (_targetDiskInfos[IndexTargetDisk].IsOnlineSystem == true)
         {
             await Msg.Info("The destination disk is an On-Line OS System. Please check it.", false);
             return;
@@ -891,7 +887,7 @@ namespace Duplicator.ViewModel
             {
                 // Requires 30% headroom over the used space of C:. With 100 GiB used, the target
                 // must hold at least 130 GiB.
-                if (((((double)sourceOSUsedSpace) * 1.3) > _targetInfo.physicalDisk.Size))
+                if (sourceOSUsedSpace * 1.3 > _targetInfo.physicalDisk.Size)
                 {
                     await Msg.Info("Destination disk space is not enough, please check it.", false);
                     return;
@@ -907,18 +903,18 @@ namespace Duplicator.ViewModel
                     {
                         //shrink source diskll
 
-                        sourceResizeTmp = (long)((sourceOSSpace - (Math.Ceiling(sourceOSUsedSpace * 1.3)))) / 1024 / 1024;
+                        sourceResizeTmp = (long)(sourceOSSpace - Math.Ceiling(sourceOSUsedSpace * 1.3)) / 1024 / 1024;
 
                         //shrink source disk size
                         utils.shrinkDiskSize(_sourceInfo.diskItem.diskValue, sourceResizeTmp);
                         //check again
-                        ulong info = Help.DriveTotalBytes("C:");
+                        ulong shrunkOSSpace = Help.DriveTotalBytes("C:");
                         // C: is measured again after the shrink. If it still exceeds the target,
                         // the shrink is undone with extendSourceDiskSize and the clone stops.
-                        if (info > ((ulong)(_targetInfo.physicalDisk.Size)))
+                        if (shrunkOSSpace > (ulong)_targetInfo.physicalDisk.Size)
                         {
                             //extend source disk size
-                            utils.extendSourceDiskSize(_sourceInfo.diskItem.diskValue); ;
+                            utils.extendSourceDiskSize(_sourceInfo.diskItem.diskValue);
                             await Msg.Info("Destination disk space is not enough, please check it.", false);
                             return;
                         }
@@ -926,7 +922,7 @@ namespace Duplicator.ViewModel
                         _sourceInfo.diskLayout = utils.getDiskPartition(_sourceInfo.diskItem.diskValue);
                         // The layout is reread so the performer sees the new partition sizes, and
                         // the shrunk size is stored on the first mounted volume.
-                        _sourceInfo.mountDevice[0].volumeSizeShrinked = info;
+                        _sourceInfo.mountDevice[0].volumeSizeShrinked = shrunkOSSpace;
                     }
                     else
                     {
@@ -941,14 +937,14 @@ namespace Duplicator.ViewModel
         }
 
         //is second time to confirm to clone
-        if ((targetDisk is PhysicalDisk))
+        if (targetDisk is PhysicalDisk)
         {
             // The online-status call runs before the erase prompt, so the target is already online
             // when the user confirms.
-            if (System.Environment.OSVersion.Version.Major >= 6)
+            if (Environment.OSVersion.Version.Major >= 6)
             {
                 // Vista and newer, set target disk to online status
-                ((PhysicalDisk)(targetDisk)).SetOnlineStatus(true, false);
+                ((PhysicalDisk)targetDisk).SetOnlineStatus(true, false);
             }
             // Declining here always calls extendSourceDiskSize, whether or not a shrink was done
             // above.
@@ -973,13 +969,13 @@ namespace Duplicator.ViewModel
             // touched before the user agrees.
             utils.InitialPartition(targetDiskIndex, "");
             _startTime = DateTime.Now;
-            _backupPerformer = new ClonePerformer(_sourceInfo, _targetInfo,cloneBigToSmall,justCloneOS, isNeededResize,targetDisk.Size);
+            _clonePerformer = new ClonePerformer(_sourceInfo, _targetInfo,cloneBigToSmall,justCloneOS, isNeededResize,targetDisk.Size);
             // The events are wired before the run starts. Finished sets the success or cancel
             // status, and Failed sets the error status.
-            _backupPerformer.CloneFailed += new ClonePerformer.CloneFailedHandler(ClonePerformer_Failed);
-            _backupPerformer.CloneFinished += new ClonePerformer.FinishedCloneItemHandler(ClonePerformer_Finished);
-            _backupPerformer.ClonedSectorsOfItem += new ClonePerformer.ClonedSectorsOfItemHandler(ClonePerformer_Percentaged);
-            _backupPerformer.ClonePartitionCount += new ClonePerformer.ClonePartitionCountHandler(ClonePerformer_UpdatePartition);
+            _clonePerformer.CloneFailed += new ClonePerformer.CloneFailedHandler(ClonePerformer_Failed);
+            _clonePerformer.CloneFinished += new ClonePerformer.FinishedCloneItemHandler(ClonePerformer_Finished);
+            _clonePerformer.ClonedSectorsOfItem += new ClonePerformer.ClonedSectorsOfItemHandler(ClonePerformer_Percentaged);
+            _clonePerformer.ClonePartitionCount += new ClonePerformer.ClonePartitionCountHandler(ClonePerformer_UpdatePartition);
 
             _stopwatch = new Stopwatch();
             _dispatcherTimer = new DispatcherTimer();
@@ -1000,37 +996,37 @@ namespace Duplicator.ViewModel
             // Checked after the worker returns. A cancel re-enables the UI here, a success offers
             // an immediate shutdown with "shutdown /s /t 0", and a failure shows the current
             // Status again as the failure message.
-            if (!_backupPerformer.HadError)
+            if (!_clonePerformer.HadError)
             {
-                if (_backupPerformer.HasBeenCanceled)
+                if (_clonePerformer.HasBeenCanceled)
                 {
                     EnableUI();
-                    _backupPerformer = null;
+                    _clonePerformer = null;
                     await Msg.Info("Clone has been canceled.", false);
                 }
                 else
                 {
-                    _backupPerformer = null;
+                    _clonePerformer = null;
                     bool isCloseWindow = await Msg.Question("Disk Clone has completed. Please close any open applications and click SHUT DOWN to shut down your PC. Please change disk before power on! ", false);
                     if(isCloseWindow)
-                        System.Diagnostics.Process.Start("shutdown", "/s /t 0"); 
+                        Process.Start("shutdown", "/s /t 0"); 
                 }
             }
             else
             {
-                _backupPerformer = null;
+                _clonePerformer = null;
                 TellUserBackupFailed(Status);
                 await Msg.Info("Clone process failed.", false);
             }
 
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Any exception, including one from InitialPartition or the performer setup, is shown
             // to the user as a message, after the running flag, the timing and the UI are reset
             // and a shrunk source is extended back.
             _isRunning = false;
-            System.Windows.Application.Current.Properties["IsRunning"] = _isRunning;
+            Application.Current.Properties["IsRunning"] = _isRunning;
             _stopwatch?.Stop();
             _dispatcherTimer?.Stop();
             EnableUI();
@@ -1087,12 +1083,12 @@ namespace Duplicator.ViewModel
             Status = "Performing clone...";
 
             _isRunning = true;
-            System.Windows.Application.Current.Properties["IsRunning"] = _isRunning;
+            Application.Current.Properties["IsRunning"] = _isRunning;
 
-            _backupPerformer.PerformBackup();
+            _clonePerformer.PerformBackup();
 
             _isRunning = false;
-            System.Windows.Application.Current.Properties["IsRunning"] = _isRunning;
+            Application.Current.Properties["IsRunning"] = _isRunning;
 
             return;
         });
@@ -1105,16 +1101,16 @@ namespace Duplicator.ViewModel
         // with the same target and method are equal.
         bool isCancel = await Msg.Question("Are you sure you want to cancel ? ", false);
         // The performer is null when the clone ended while the question was open.
-        if (isCancel && _backupPerformer != null)
+        if (isCancel && _clonePerformer != null)
         {
-            if (_backupPerformer.IsRunning)
-                await _backupPerformer.CancelAsync();
+            if (_clonePerformer.IsRunning)
+                await _clonePerformer.CancelAsync();
             else
             {
-                _backupPerformer.CloneFailed -= new ClonePerformer.CloneFailedHandler(ClonePerformer_Failed);
-                _backupPerformer.CloneFinished -= new ClonePerformer.FinishedCloneItemHandler(ClonePerformer_Finished);
-                _backupPerformer.ClonedSectorsOfItem -= new ClonePerformer.ClonedSectorsOfItemHandler(ClonePerformer_Percentaged);
-                _backupPerformer.ClonePartitionCount -= new ClonePerformer.ClonePartitionCountHandler(ClonePerformer_UpdatePartition);
+                _clonePerformer.CloneFailed -= new ClonePerformer.CloneFailedHandler(ClonePerformer_Failed);
+                _clonePerformer.CloneFinished -= new ClonePerformer.FinishedCloneItemHandler(ClonePerformer_Finished);
+                _clonePerformer.ClonedSectorsOfItem -= new ClonePerformer.ClonedSectorsOfItemHandler(ClonePerformer_Percentaged);
+                _clonePerformer.ClonePartitionCount -= new ClonePerformer.ClonePartitionCountHandler(ClonePerformer_UpdatePartition);
             }
         }
 
@@ -1124,12 +1120,12 @@ namespace Duplicator.ViewModel
     {
         // Average speed since _startTime, with the elapsed seconds held to at least 1 so the
         // division never uses zero. For example, 600 MB after 60 s gives 10 MB per second.
-        int seconds = ((int)((DateTime.Now - _startTime).TotalSeconds));
+        int seconds = (int)(DateTime.Now - _startTime).TotalSeconds;
         seconds = Math.Max(seconds, 1);
-        long speed = (currentPosition / seconds);
+        long speed = currentPosition / seconds;
         Console.WriteLine(string.Format("Speed: {0}/s \n", Help.GetSizeString(speed))
-        + (string.Format("Position: {0:###,###,###,###,##0} \n", currentPosition)
-        + string.Format("Unrecovered Sectors: {0:###,###,###,###,##0} \n", numberOfUnrecoveredSectors)));
+        + string.Format("Position: {0:###,###,###,###,##0} \n", currentPosition)
+        + string.Format("Unrecovered Sectors: {0:###,###,###,###,##0} \n", numberOfUnrecoveredSectors));
     }
     //報告clone processing log
     private void ClonePerformer_UpdateLog(string format, object[] args)
@@ -1138,7 +1134,7 @@ namespace Duplicator.ViewModel
         Console.WriteLine(string.Format(format, args));
     }
 
-    private void ClonePerformer_Failed(System.Exception ex)
+    private void ClonePerformer_Failed(Exception ex)
     {
         // Status carries the exception message to the user.
         TellUserBackupFailed("Clone failed. Error: " + ex.Message);
@@ -1149,9 +1145,9 @@ namespace Duplicator.ViewModel
     {
         // Handles only finishes without an error. An error is reported through Failed and through
         // StartClone's own check.
-        if (!_backupPerformer.HadError)
+        if (!_clonePerformer.HadError)
         {
-            if (_backupPerformer.HasBeenCanceled)
+            if (_clonePerformer.HasBeenCanceled)
             {
                 TellUserBackupFailed("Clone was canceled.");
             }
@@ -1165,17 +1161,17 @@ namespace Duplicator.ViewModel
     private void ClonePerformer_Percentaged(ulong totalSectors, ulong blockSectors)
     {
         // A (0, 0) report resets the running sum so a new count begins.
-        if (((totalSectors == 0) && (blockSectors == 0)))
+        if (totalSectors == 0 && blockSectors == 0)
         {
             _bytesCopiedSoFar = 0;
         }
-        _bytesCopiedSoFar = (_bytesCopiedSoFar + blockSectors);
+        _bytesCopiedSoFar += blockSectors;
         // The percentage is floored and capped at 100. For example, 995 of 1000 sectors gives 99,
         // and an empty sum gives 0.
-        int iPercent = ((int)(Math.Floor(((_bytesCopiedSoFar == 0) ? 0 : Math.Min((((double)(_bytesCopiedSoFar)) / ((double)(totalSectors)) * 100), 100)))));
+        int iPercent = (int)Math.Floor(_bytesCopiedSoFar == 0 ? 0 : Math.Min((double)_bytesCopiedSoFar / totalSectors * 100, 100));
         // 100 is shown only once the sum has reached totalSectors; anything short of that is held
         // at 99.
-        if (((iPercent == 100) && (_bytesCopiedSoFar < totalSectors)))
+        if (iPercent == 100 && _bytesCopiedSoFar < totalSectors)
         {
             iPercent = 99;
         }
