@@ -60,10 +60,6 @@ namespace Duplicator.Models
         public long allocateCount;
     }
 
-    public class ImageLayout
-    {
-    }
-
     /// <summary>A partition table entry as the image header keeps it.</summary>
     [Serializable]
     public class PartitionItem

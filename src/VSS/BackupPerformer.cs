@@ -23,6 +23,7 @@ using K4os.Hash.Crc;
 using DiskAccessLibrary;
 using DiskAccessLibrary.Win32;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization.Formatters.Binary;
 using DeviceIOControlLib.Objects.Enums;
 using DeviceIOControlLib.Objects;
 using Microsoft.Win32.SafeHandles;
@@ -152,20 +153,20 @@ namespace Duplicator.VSS
 
         private long _numberOfUnrecoveredSectors;
 
-        public Models.DiskInfo SourceDiskInfo
+        public DiskInfo SourceDiskInfo
         {
             get { return _sourceDiskInfo; }
             set { _sourceDiskInfo = value; }
         }
 
-        private Models.DiskInfo _sourceDiskInfo;
+        private DiskInfo _sourceDiskInfo;
 
         /// <summary>
         /// Stores the source, the target path and the shrink flag, and writes the opening log block
         /// straight away. sourceDiskInfo.physicalDisk must be a PhysicalDisk, or the casts below
         /// throw out of the constructor.
         /// </summary>
-        public BackupPerformer(Models.DiskInfo sourceDiskInfo, string targetPath, bool usedShrink)
+        public BackupPerformer(DiskInfo sourceDiskInfo, string targetPath, bool usedShrink)
         {
             IsRunning = false;
             HadError = false;
@@ -179,7 +180,7 @@ namespace Duplicator.VSS
             // Logs go to a Log folder under the application base directory. The file name is
             // "Bckup_" plus the local time to the second, so two performers created in the same
             // second append to one shared file.
-            string logPath = System.AppDomain.CurrentDomain.BaseDirectory + "Log\\";
+            string logPath = AppDomain.CurrentDomain.BaseDirectory + "Log\\";
             logFileName = "Bckup" + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log";
             logFilePath = logPath + logFileName;
             if (!Directory.Exists(logPath))
@@ -191,7 +192,7 @@ namespace Duplicator.VSS
             logText += "Duplicator Disk Backup " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3) + " \n";
             logText += "Source disk: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).Description + ", S/N: " + ((PhysicalDisk)sourceDiskInfo.physicalDisk).SerialNumber + " \n";
             logText += "Target path: " + _targetPath + "  \n";
-            logText += string.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(((DiskAccessLibrary.Disk)((PhysicalDisk)sourceDiskInfo.physicalDisk)).Size), ((DiskAccessLibrary.Disk)(PhysicalDisk)sourceDiskInfo.physicalDisk).TotalSectors, ((DiskAccessLibrary.Disk)(PhysicalDisk)sourceDiskInfo.physicalDisk).BytesPerSector);
+            logText += string.Format("Source disk size: {0} ({1:###,###,###,###,##0} sectors, {2} bytes per sector) \n", Help.GetSizeString(sourceDiskInfo.physicalDisk.Size), sourceDiskInfo.physicalDisk.TotalSectors, sourceDiskInfo.physicalDisk.BytesPerSector);
             // The same Signature value is labelled as a GUID for GPT disks and as a signature for
             // MBR disks.
             if (sourceDiskInfo.diskLayout.PartitionStyle == PartitionStyle.GPT)
@@ -288,7 +289,6 @@ namespace Duplicator.VSS
                     // piece is placed by setting writeDisk.Position before writing.
                     writeDisk.OpenForWriting(_targetPath);
                     writeDisk.Position = 0;
-                    List<ImageLayout> BackupOffsetList = new List<ImageLayout>();
 
                     if (_sourceDiskInfo.diskLayout.PartitionStyle == PartitionStyle.MBR)
                     {
@@ -317,7 +317,7 @@ namespace Duplicator.VSS
                         // first 512 bytes are hashed; imageCrcOffset 0 records that the CRC covers
                         // the image's first sector.
                         var headerBuffer = new byte[512];
-                        System.Buffer.BlockCopy(readBuffer, 0, headerBuffer, 0, headerBuffer.Length);
+                        Buffer.BlockCopy(readBuffer, 0, headerBuffer, 0, headerBuffer.Length);
                         Crc32 crc32 = new Crc32();
                         crc32.Update(headerBuffer);
                         var crc32_crc = crc32.Digest();
@@ -447,7 +447,7 @@ namespace Duplicator.VSS
                                                 // volume bitmap is requested from cluster 0 and
                                                 // comes back as one bool per cluster, which the code
                                                 // treats as true for in use.
-                                                var bitmapObj = new VOLUME_BITMAP_BUFFER();
+                                                VOLUME_BITMAP_BUFFER bitmapObj;
 
                                                 using (FilesystemDeviceWrapper fileSystemDeviceWrapper = new FilesystemDeviceWrapper(safeFileHandle, false))
                                                 {
@@ -536,11 +536,11 @@ namespace Duplicator.VSS
                                                 // their values at the start of the run give the read
                                                 // offset in the volume and the packed write offset
                                                 // in the image.
-                                                var allocateCountPosition = (long)0;
-                                                var beforeAllocateCount = (long)0;
+                                                long allocateCountPosition = 0;
+                                                long beforeAllocateCount = 0;
 
                                                 //Image data write.
-                                                var tempAllocateCount = (long)0;
+                                                long tempAllocateCount = 0;
                                                 // Free runs only advance allocateCountPosition; used
                                                 // runs are copied so that they lie back to back in
                                                 // the image with no gaps.
@@ -635,7 +635,7 @@ namespace Duplicator.VSS
                                     }
 
                                     //EFI, recovery copy
-                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Mbr.PartitionType == Duplicator.Models.Constants.PARTITION_MBR_RECOVERY)
+                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Mbr.PartitionType == Constants.PARTITION_MBR_RECOVERY)
                                     {
                                         // Recovery-type partitions at or after the system index
                                         // are copied raw at the current ImageOffset, after any
@@ -700,7 +700,7 @@ namespace Duplicator.VSS
                                 // out of the image.
                                 if (_sourceDiskInfo.BusType.Equals("NVME"))
                                 {
-                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_MSR_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_SYSTEM_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_RECOVERY_GUID)
+                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID)
                                     {
                                         readReqeust = 1024 * 1024; //read sector count
 
@@ -736,7 +736,7 @@ namespace Duplicator.VSS
                                 }
                                 else
                                 {
-                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_SYSTEM_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_RECOVERY_GUID)
+                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID)
                                     {
                                         readReqeust = 1024 * 1024; //read sector count
 
@@ -765,7 +765,7 @@ namespace Duplicator.VSS
                                                     readReqeust = (int)(srcPartialLength - offset);
                                                 }
 
-                                                if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_SYSTEM_GUID)
+                                                if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID)
                                                 {
                                                     // On the first pass of the EFI system partition,
                                                     // readBuffer holds that partition's first chunk. Its
@@ -777,7 +777,7 @@ namespace Duplicator.VSS
                                                         uint crc32_crc = 0;
 
                                                         var headerBuffer = new byte[512];
-                                                        System.Buffer.BlockCopy(readBuffer, 0, headerBuffer, 0, headerBuffer.Length);
+                                                        Buffer.BlockCopy(readBuffer, 0, headerBuffer, 0, headerBuffer.Length);
                                                         Crc32 crc32 = new Crc32();
                                                         crc32.Update(headerBuffer);
                                                         crc32_crc = crc32.Digest();
@@ -798,22 +798,22 @@ namespace Duplicator.VSS
                                 }
 
                                 //Data copy
-                                if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_BASIC_DATA_GUID && deviceCount < _sourceDiskInfo.mountDevice.Count)
+                                if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID && deviceCount < _sourceDiskInfo.mountDevice.Count)
                                 {
                                     // Same drive-letter pairing and parsing as the MBR branch;
                                     // only basic data partitions take a mount device, and
                                     // deviceCount moves only when one does.
                                     c = char.Parse(_sourceDiskInfo.mountDevice[deviceCount].volumeName.Replace(":", ""));
-                                    string volumeLabel = string.Format(@"{0}:\", c);
+                                    string volumeName = string.Format(@"{0}:\", c);
 
                                     BackupedSectorsOfItem(0, 0);
 
                                     using (VssBackup backup = new VssBackup())
                                     {
-                                        backup.Setup(volumeLabel);
+                                        backup.Setup(volumeName);
                                         SnapshotVolume = backup._snap.Root;
-                                        int deviceVol = SnapshotVolume.IndexOf("ShadowCopy") + "ShadowCopy".Length;
-                                        int deviceIndex = int.Parse(SnapshotVolume.Substring(deviceVol));
+                                        int volumeIndex = SnapshotVolume.IndexOf("ShadowCopy") + "ShadowCopy".Length;
+                                        int deviceIndex = int.Parse(SnapshotVolume.Substring(volumeIndex));
                                         using (RawDiskIO srcVol = new RawDiskIO(readBuffer))
                                         {
                                             srcVol.OpenForReading(RawDiskLib.DiskType.HardDisk, deviceIndex, FileAccess.Read);
@@ -830,18 +830,18 @@ namespace Duplicator.VSS
                                             // As in the MBR branch, the wrapper has ownsHandle
                                             // false, and the bitmap is read from cluster 0 of the
                                             // snapshot volume.
-                                            SafeFileHandle safeFileHandle2 = new SafeFileHandle(srcVol.pHandleRead, false);
+                                            SafeFileHandle safeFileHandle = new SafeFileHandle(srcVol.pHandleRead, false);
 
-                                            var bitmapObj = new VOLUME_BITMAP_BUFFER();
+                                            VOLUME_BITMAP_BUFFER bitmapObj;
 
-                                            using (FilesystemDeviceWrapper fileSystemDeviceWrapper = new FilesystemDeviceWrapper(safeFileHandle2, false))
+                                            using (FilesystemDeviceWrapper fileSystemDeviceWrapper = new FilesystemDeviceWrapper(safeFileHandle, false))
                                             {
                                                 bitmapObj = fileSystemDeviceWrapper.FileSystemGetVolumeBitmap(0);
                                             }
 
-                                            if (safeFileHandle2.IsInvalid)
+                                            if (safeFileHandle.IsInvalid)
                                             {
-                                                safeFileHandle2.Dispose();
+                                                safeFileHandle.Dispose();
                                             }
 
                                             // Same run-length pass as the MBR branch, with the
@@ -899,11 +899,11 @@ namespace Duplicator.VSS
                                                 }
                                             }
 
-                                            var allocateCountPosition = (long)0;
-                                            var beforeAllocateCount = (long)0;
+                                            long allocateCountPosition = 0;
+                                            long beforeAllocateCount = 0;
 
                                             //Image data write.
-                                            var tempAllocateCount = (long)0;
+                                            long tempAllocateCount = 0;
                                             // Copies each used run to its packed position after
                                             // ImageOffset; the offsets follow the same rules and
                                             // worked numbers as in the MBR branch.
@@ -987,7 +987,7 @@ namespace Duplicator.VSS
                         // BinaryFormatter writes the whole object graph, including the run lists
                         // referenced from mountDevices, so every type reachable from the header
                         // must be serializable.
-                        System.Runtime.Serialization.Formatters.Binary.BinaryFormatter serializer = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                        BinaryFormatter serializer = new BinaryFormatter();
                         serializer.Serialize(fs, imageHeader);
                     }
 
@@ -995,16 +995,14 @@ namespace Duplicator.VSS
                     // block still raises BackupFinished afterwards.
                     if (CheckHeaderFile(cysariaUtils, _targetPath) == false)
                     {
-                        ApplicationException newException = new ApplicationException("Backup partition failed.");
-                        BackupFailed?.Invoke(newException);
+                        BackupFailed?.Invoke(new ApplicationException("Backup partition failed."));
                     }
                 }
                 else
                 {
                     // A null header also only raises BackupFailed; since no exception is thrown,
                     // BackupFinished follows.
-                    ApplicationException newException = new ApplicationException("Backup partition failed.");
-                    BackupFailed?.Invoke(newException);
+                    BackupFailed?.Invoke(new ApplicationException("Backup partition failed."));
                 }
 
                 IsRunning = false;
@@ -1131,7 +1129,7 @@ namespace Duplicator.VSS
                                     // A recovery-type entry at or after the system index is also
                                     // copied raw, into the same partitionLocation file, starting
                                     // at offset 0 of that file.
-                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Mbr.PartitionType == Duplicator.Models.Constants.PARTITION_MBR_RECOVERY)
+                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Mbr.PartitionType == Constants.PARTITION_MBR_RECOVERY)
                                     { ClonePartition(srcOffset, srcPartialLength, partitionLocation); }
                                 }
                             }
@@ -1159,21 +1157,21 @@ namespace Duplicator.VSS
                                 // Same bus-based choice of raw-copied GPT types as PerformBackup.
                                 if (_sourceDiskInfo.BusType.Equals("NVME"))
                                 {
-                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_MSR_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_SYSTEM_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_RECOVERY_GUID)
+                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_MSR_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID)
                                     {
                                         ClonePartition(srcOffset, srcPartialLength, partitionLocation);
                                     }
                                 }
                                 else
                                 {
-                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_SYSTEM_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_RECOVERY_GUID)
+                                    if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_SYSTEM_GUID || _sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_RECOVERY_GUID)
                                     {
                                         ClonePartition(srcOffset, srcPartialLength, partitionLocation);
                                     }
                                 }
 
                                 //Data copy
-                                if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Duplicator.Models.Constants.PARTITION_BASIC_DATA_GUID && deviceCount < _sourceDiskInfo.mountDevice.Count)
+                                if (_sourceDiskInfo.diskLayout.PartitionEntry[r].Gpt.PartitionType == Constants.PARTITION_BASIC_DATA_GUID && deviceCount < _sourceDiskInfo.mountDevice.Count)
                                 {
                                     // Basic data partitions with a remaining mount device get a
                                     // shadow-copy file; deviceCount moves only here.
@@ -1195,14 +1193,13 @@ namespace Duplicator.VSS
 
                     using (FileStream fs = new FileStream(_targetPath, FileMode.Create, FileAccess.Write))
                     {
-                        System.Runtime.Serialization.Formatters.Binary.BinaryFormatter serializer = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                        BinaryFormatter serializer = new BinaryFormatter();
                         serializer.Serialize(fs, imageHeader);
                     }
                 }
                 else
                 {
-                    ApplicationException newException = new ApplicationException("Backup partition failed.");
-                    BackupFailed?.Invoke(newException);
+                    BackupFailed?.Invoke(new ApplicationException("Backup partition failed."));
                 }
 
                 IsRunning = false;
@@ -1289,9 +1286,9 @@ namespace Duplicator.VSS
         /// header entry with that letter. imageHeader must already be set, as both backup methods
         /// do before calling it.
         /// </summary>
-        private void ExecuteProcess(char volumeLetter, String targetPath)
+        private void ExecuteProcess(char volumeLetter, string targetPath)
         {
-            string volL = string.Format(@"{0}:\", volumeLetter);
+            string volumeName = string.Format(@"{0}:\", volumeLetter);
 
             byte[] readBuffer = new byte[1024 * 1024];
 
@@ -1301,7 +1298,7 @@ namespace Duplicator.VSS
                 using (VssBackup backup = new VssBackup())
                 {
                     // "C" becomes "C:\", the form Setup receives.
-                    backup.Setup(volL);
+                    backup.Setup(volumeName);
                     SnapshotVolume = backup._snap.Root;
                     int volumeIndex = SnapshotVolume.IndexOf("ShadowCopy") + "ShadowCopy".Length;
                     // The snapshot's number is parsed from its root path as in PerformBackup, and
@@ -1327,11 +1324,11 @@ namespace Duplicator.VSS
                         bitmapInfos = new List<BitmapInfo>();
 
 
-                        SafeFileHandle safeFileHandle2 = new SafeFileHandle(srcVol.pHandleRead, false);
+                        SafeFileHandle safeFileHandle = new SafeFileHandle(srcVol.pHandleRead, false);
 
-                        var bitmapObj = new VOLUME_BITMAP_BUFFER();
+                        VOLUME_BITMAP_BUFFER bitmapObj;
 
-                        using (FilesystemDeviceWrapper fileSystemDeviceWrapper = new FilesystemDeviceWrapper(safeFileHandle2, false))
+                        using (FilesystemDeviceWrapper fileSystemDeviceWrapper = new FilesystemDeviceWrapper(safeFileHandle, false))
                         {
                             bitmapObj = fileSystemDeviceWrapper.FileSystemGetVolumeBitmap(0);
                         }
@@ -1395,8 +1392,8 @@ namespace Duplicator.VSS
                         // prevLocation counts used clusters through it; their run-start values
                         // give the read position in the snapshot and the packed write position in
                         // the file.
-                        var location = (long)0;
-                        var prevLocation = (long)0;
+                        long location = 0;
+                        long prevLocation = 0;
 
                         //Image data write.
                         foreach (BitmapInfo oBitmapInfo in bitmapInfos)
@@ -1457,9 +1454,9 @@ namespace Duplicator.VSS
 
                         // The wrapper is disposed only if invalid; with ownsHandle false this
                         // never closes the snapshot handle held by srcVol.
-                        if (safeFileHandle2.IsInvalid)
+                        if (safeFileHandle.IsInvalid)
                         {
-                            safeFileHandle2.Dispose();
+                            safeFileHandle.Dispose();
                         }
                     }
                 }
