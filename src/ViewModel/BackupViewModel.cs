@@ -414,11 +414,11 @@ namespace Duplicator.ViewModel
             }
             // DriveInfo is built from the single drive letter; its free and total bytes fill the
             // destination summary.
-            var item = new DriveInfo(itemName.Substring(0, 1));
-            if (item != null)
+            var target = new DriveInfo(itemName.Substring(0, 1));
+            if (target != null)
             {
-                string freeSpaceString = Help.GetSizeString(item.AvailableFreeSpace);
-                string totalSizeString = Help.GetSizeString(item.TotalSize);
+                string freeSpaceString = Help.GetSizeString(target.AvailableFreeSpace);
+                string totalSizeString = Help.GetSizeString(target.TotalSize);
                 TargetDetail = itemName.Substring(0, 2) + " " + freeSpaceString + " of " + totalSizeString + " free";
             }
         }
@@ -450,11 +450,11 @@ namespace Duplicator.ViewModel
             ProgresslVisibility = Visibility.Visible;
             if (SelectedPath.Contains(":\\"))
             {
-                var item = new DriveInfo(SelectedPath.Substring(0, 1));
-                if (item != null)
+                var target = new DriveInfo(SelectedPath.Substring(0, 1));
+                if (target != null)
                 {
-                    string freeSpaceString = Help.GetSizeString(item.AvailableFreeSpace);
-                    string totalSizeString = Help.GetSizeString(item.TotalSize);
+                    string freeSpaceString = Help.GetSizeString(target.AvailableFreeSpace);
+                    string totalSizeString = Help.GetSizeString(target.TotalSize);
                     TargetDetail = SelectedPath.Substring(0, 2) + " " + freeSpaceString + " of " + totalSizeString + " free";
                 }
             }
@@ -513,19 +513,19 @@ namespace Duplicator.ViewModel
         private void InitialSourceDiskInfo()
         {
             if (_sourceInfo == null) return;
-            char index = 'C';
+            char driveLetter = 'C';
             SourceDetail = "Capacity : " + Help.GetSizeString(_sourceInfo.physicalDisk.Size) + " \r";
             foreach (MountDevice item in _sourceInfo.mountDevice)
             {
                 // volumeName such as "C:" becomes the char 'C'; char.Parse needs exactly one
                 // character to remain.
-                index = char.Parse(item.volumeName.Replace(":", ""));
+                driveLetter = char.Parse(item.volumeName.Replace(":", ""));
                 item.volumeSize = Help.DriveTotalBytes(item.volumeName);
                 item.volumeUsedSize = Help.DriveUsedBytes(item.volumeName);
                 item.shrinkSize = (item.volumeSize - (UInt64)Math.Ceiling(item.volumeUsedSize * 1.30)) / 1024 / 1024;
                 SourceDetail += item.volumeName + " " + (item.volumeSize == 0 ? "0" : Help.GetSizeString((long)item.volumeSize)) + ", Used space : " + (item.volumeUsedSize == 0 ? "0" : Help.GetSizeString((long)item.volumeUsedSize)) + "\r";
                 // Only the C volume's figures are kept for the shrink calculation in StartClone.
-                if (index == 'C')
+                if (driveLetter == 'C')
                 {
                     sourceOSSpace = item.volumeSize;
                     sourceOSUsedSpace = item.volumeUsedSize;
@@ -537,7 +537,7 @@ namespace Duplicator.ViewModel
             isDynamicDisk = false;
             // On MBR disks, any entry whose type byte equals 66 marks the disk as dynamic for this
             // code; the first match ends the scan.
-            if (_sourceInfo.diskLayout.PartitionStyle == PartitionStyle.Mbr)
+            if (_sourceInfo.diskLayout.PartitionStyle == PartitionStyle.MBR)
             {
                 for (int i = 0; i < _sourceInfo.diskLayout.PartitionEntry.Length; i++)
                 {
@@ -621,14 +621,14 @@ namespace Duplicator.ViewModel
             // must have at least 120% of it free: 50 GiB used needs 60 GiB available.
             UInt64 backupSize = 0;
             long shrinkSize = 0;
-            var item2 = new DriveInfo(SelectedPath.Substring(0, 1));
-            if (item2 != null)
+            var target = new DriveInfo(SelectedPath.Substring(0, 1));
+            if (target != null)
             {
                 foreach (MountDevice item in _sourceInfo.mountDevice)
                 {
                     backupSize += Help.DriveUsedBytes(item.volumeName);
                 }
-                if (item2.AvailableFreeSpace < backupSize * 1.20)
+                if (target.AvailableFreeSpace < backupSize * 1.20)
                 {
                     await Msg.Info("Destination disk space is not enough, please check it.", false);
                     return;
@@ -640,8 +640,8 @@ namespace Duplicator.ViewModel
             if (ShrinklChecked)
             {
                 shrinkUsed = true;
-                var question = await Msg.Question("Source Disk will be shrinked for recovering to small capacity disk.", false);
-                if (question)
+                var isConfirmed = await Msg.Question("Source Disk will be shrinked for recovering to small capacity disk.", false);
+                if (isConfirmed)
                 {
                     shrinkSize = (long)(sourceOSSpace - Math.Ceiling(sourceOSUsedSpace * 1.30)) / 1024 / 1024;
 
@@ -665,8 +665,8 @@ namespace Duplicator.ViewModel
                 // Without shrinking, the user must confirm that the image is only for a disk of
                 // the same or larger size; declining ends Start with nothing changed.
                 shrinkUsed = false;
-                var question = await Msg.Question("Backup only for recover to the same or larger capacity disk.", false);
-                if (!question)
+                var isConfirmed = await Msg.Question("Backup only for recover to the same or larger capacity disk.", false);
+                if (!isConfirmed)
                     return;
             }
 
@@ -710,8 +710,8 @@ namespace Duplicator.ViewModel
                     else
                     {
                         _backupPerformer = null;
-                        var message = await Msg.Info("Disk Backup has completed !! ", false);
-                        if (!message)
+                        var isConfirmed = await Msg.Info("Disk Backup has completed !! ", false);
+                        if (!isConfirmed)
                             return;
                     }
                 }
@@ -795,9 +795,9 @@ namespace Duplicator.ViewModel
         /// </summary>
         private async void CancelClone()
         {
-            var message = await Msg.Question("Are you sure you want to cancel ? ", false);
+            var isCancel = await Msg.Question("Are you sure you want to cancel ? ", false);
             // The performer is null when the backup ended while the question was open.
-            if (message && _backupPerformer != null)
+            if (isCancel && _backupPerformer != null)
             {
                 if (_backupPerformer.IsRunning)
                 {

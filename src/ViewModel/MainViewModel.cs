@@ -126,8 +126,8 @@ namespace Duplicator.ViewModel
                 {
                     // The manual is ReadMe/UserManual.pdf under the application folder. LocalPath
                     // turns the URI back into a file path for Process.
-                    Uri ur = new Uri(AppDomain.CurrentDomain.BaseDirectory + "/ReadMe/UserManual.pdf", UriKind.RelativeOrAbsolute);
-                    process.StartInfo.FileName = ur.LocalPath;
+                    Uri manualUri = new Uri(AppDomain.CurrentDomain.BaseDirectory + "/ReadMe/UserManual.pdf", UriKind.RelativeOrAbsolute);
+                    process.StartInfo.FileName = manualUri.LocalPath;
                     process.StartInfo.UseShellExecute = true;
                     // Process.Start opens the PDF through its shell association, and the wait for
                     // that process to end leaves the UI thread free; the process is disposed after

@@ -44,16 +44,15 @@ namespace Duplicator.ViewModel
         }
 
         /// <summary>
-        /// Backs BtnHide despite its name, and each set raises "BtnHide" even when the value is
-        /// unchanged.
+        /// Each set raises "BtnHide" even when the value is unchanged.
         /// </summary>
-        private Visibility visibility;
+        private Visibility btnHide;
         public Visibility BtnHide
         {
-            get { return visibility; }
+            get { return btnHide; }
             set
             {
-                visibility = value;
+                btnHide = value;
                 RaisePropertyChanged("BtnHide");
             }
         }

@@ -34,14 +34,14 @@ namespace Duplicator.ViewModel
     {
         /// <summary>
         /// Created by StartClone for one run and set to null when that run ends; CancelClone and
-        /// RecovryPerformer_Finished read it.
+        /// RecoveryPerformer_Finished read it.
         /// </summary>
         private RecoveryPerformer _recoveryPerformer;
         private DispatcherTimer _dispatcherTimer;
         private Stopwatch _stopwatch;
         private DateTime _startTime;
         /// <summary>
-        /// Sums the blockSectors values passed to RecovryPerformer_Percentaged, so it is in the
+        /// Sums the blockSectors values passed to RecoveryPerformer_Percentaged, so it is in the
         /// same unit as totalSectors.
         /// </summary>
         private ulong _bytesCopiedSoFar;
@@ -679,8 +679,8 @@ namespace Duplicator.ViewModel
             // target check
             CysariaUtils utils = new CysariaUtils();
 
-            // When CheckDeviceIsInvalid returns false, the disk is treated as gone.
-            if (!utils.CheckDeviceIsInvalid(targetDiskIndex))
+            // When CheckDeviceIsValid returns false, the disk is treated as gone.
+            if (!utils.CheckDeviceIsValid(targetDiskIndex))
             {
                 await Msg.Info("Destination disk not found, please refresh destination list.");
                 return;
@@ -770,7 +770,7 @@ namespace Duplicator.ViewModel
                 BigToSmallVisibility = Visibility.Hidden;
             }
 
-            if (targetDisk is PhysicalDisk disk)
+            if (targetDisk is PhysicalDisk)
             {
                 // The last confirmation before the target's data is erased.
                 if (!await Msg.Question("The recovery operation will erase all existing data on the selected disk (destination). Are you sure?"))
@@ -791,10 +791,10 @@ namespace Duplicator.ViewModel
                 // The performer receives the flags decided above, and its four events are attached
                 // before the run starts.
                 _recoveryPerformer = new RecoveryPerformer(imageHeader, SelectedPath, _targetInfo, cloneBigToSmall, justCloneOS, isNeededResize, shrinkUsed);
-                _recoveryPerformer.RecoveryFailed += new RecoveryPerformer.RecoveryFailedHandler(RecovryPerformer_Failed);
-                _recoveryPerformer.RecoveryFinished += new RecoveryPerformer.FinishedRecoveryItemHandler(RecovryPerformer_Finished);
-                _recoveryPerformer.RecoveriedSectorsOfItem += new RecoveryPerformer.RecoveriedSectorsOfItemHandler(RecovryPerformer_Percentaged);
-                _recoveryPerformer.RecoveryPartitionCount += new RecoveryPerformer.RecoveryPartitionCountHandler(RecovryPerformer_UpdatePartition);
+                _recoveryPerformer.RecoveryFailed += new RecoveryPerformer.RecoveryFailedHandler(RecoveryPerformer_Failed);
+                _recoveryPerformer.RecoveryFinished += new RecoveryPerformer.FinishedRecoveryItemHandler(RecoveryPerformer_Finished);
+                _recoveryPerformer.RecoveriedSectorsOfItem += new RecoveryPerformer.RecoveriedSectorsOfItemHandler(RecoveryPerformer_Percentaged);
+                _recoveryPerformer.RecoveryPartitionCount += new RecoveryPerformer.RecoveryPartitionCountHandler(RecoveryPerformer_UpdatePartition);
                 // A new stopwatch and timer for each run; RunCloneProcess starts them and the Tell
                 // methods stop them.
                 _stopwatch = new Stopwatch();
@@ -805,7 +805,7 @@ namespace Duplicator.ViewModel
                 await RunCloneProcess();
 
                 // On cancel the UI is reset here; on success this branch does not call EnableUI,
-                // and the reset comes from RecovryPerformer_Finished.
+                // and the reset comes from RecoveryPerformer_Finished.
                 if (!_recoveryPerformer.HadError)
                 {
                     if (_recoveryPerformer.HasBeenCanceled)
@@ -829,7 +829,7 @@ namespace Duplicator.ViewModel
                 else
                 {
                     _recoveryPerformer = null;
-                    // Status may already hold the error text that RecovryPerformer_Failed set, and
+                    // Status may already hold the error text that RecoveryPerformer_Failed set, and
                     // it is passed back unchanged.
                     TellUserBackupFailed(Status);
 
@@ -916,15 +916,15 @@ namespace Duplicator.ViewModel
                 {
                     // Removing with new delegate instances works because delegates compare equal
                     // when their target and method match.
-                    _recoveryPerformer.RecoveryFailed -= new RecoveryPerformer.RecoveryFailedHandler(RecovryPerformer_Failed);
-                    _recoveryPerformer.RecoveryFinished -= new RecoveryPerformer.FinishedRecoveryItemHandler(RecovryPerformer_Finished);
-                    _recoveryPerformer.RecoveriedSectorsOfItem -= new RecoveryPerformer.RecoveriedSectorsOfItemHandler(RecovryPerformer_Percentaged);
-                    _recoveryPerformer.RecoveryPartitionCount -= new RecoveryPerformer.RecoveryPartitionCountHandler(RecovryPerformer_UpdatePartition);
+                    _recoveryPerformer.RecoveryFailed -= new RecoveryPerformer.RecoveryFailedHandler(RecoveryPerformer_Failed);
+                    _recoveryPerformer.RecoveryFinished -= new RecoveryPerformer.FinishedRecoveryItemHandler(RecoveryPerformer_Finished);
+                    _recoveryPerformer.RecoveriedSectorsOfItem -= new RecoveryPerformer.RecoveriedSectorsOfItemHandler(RecoveryPerformer_Percentaged);
+                    _recoveryPerformer.RecoveryPartitionCount -= new RecoveryPerformer.RecoveryPartitionCountHandler(RecoveryPerformer_UpdatePartition);
                 }
             }
         }
 
-        private void RecovryPerformer_UpdateStatus(long currentPosition, long numberOfUnrecoveredSectors)
+        private void RecoveryPerformer_UpdateStatus(long currentPosition, long numberOfUnrecoveredSectors)
         {
             // Average rate since _startTime, with at least one second so there is no division by
             // zero: 600,000,000 after 60 s gives 10,000,000 per second, printed through
@@ -941,26 +941,26 @@ namespace Duplicator.ViewModel
                 string.Format("Unrecovered Sectors: {0:###,###,###,###,##0} \n", numberOfUnrecoveredSectors));
         }
 
-        private void RecovryPerformer_UpdateLog(string format, object[] args)
+        private void RecoveryPerformer_UpdateLog(string format, object[] args)
         {
             Console.WriteLine(string.Format(format, args));
         }
 
-        private void RecovryPerformer_UpdatePartition(int curretnPartition, int totalPartition)
+        private void RecoveryPerformer_UpdatePartition(int curretnPartition, int totalPartition)
         {
             // Shows, for example, "Performing recovery (Partition : 2 / 3) ".
             Status = "Performing recovery (Partition : " + curretnPartition.ToString() + " / " + totalPartition.ToString() + ") ";
             RaisePropertyChanged("Status");
         }
 
-        private void RecovryPerformer_Failed(Exception ex)
+        private void RecoveryPerformer_Failed(Exception ex)
         {
             // Puts the exception message after a fixed prefix, then stops timing and unlocks the
             // UI.
             TellUserBackupFailed("Recovery failed. Error: " + ex.Message);
         }
 
-        private void RecovryPerformer_Finished()
+        private void RecoveryPerformer_Finished()
         {
             // After an error this handler does nothing; a cancel is reported through
             // TellUserBackupFailed and a clean finish through TellUserBackupSucceeded. It reads
@@ -977,7 +977,7 @@ namespace Duplicator.ViewModel
             }
         }
 
-        private void RecovryPerformer_Percentaged(ulong totalSectors, ulong blockSectors)
+        private void RecoveryPerformer_Percentaged(ulong totalSectors, ulong blockSectors)
         {
             // A call with both arguments 0 marks a new run and clears the running total.
             if (totalSectors == 0 && blockSectors == 0)

@@ -2,6 +2,7 @@
  * Points CommonServiceLocator at MVVM Light's default SimpleIoc container, registers MainViewModel
  * there and exposes it to bindings through Main.
  */
+using System.Collections.Generic;
 using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
 
@@ -38,7 +39,7 @@ namespace Duplicator.ViewModel
         /// <summary>
         /// The texts that the views bind as Strings[...].
         /// </summary>
-        public System.Collections.Generic.Dictionary<string, string> Strings { get; } = new System.Collections.Generic.Dictionary<string, string>
+        public Dictionary<string, string> Strings { get; } = new Dictionary<string, string>
         {
             ["Disk_Refresh"] = "Refresh", ["Disk_Clone"] = "Disk Clone", ["Confirm"] = "Confirm",
             ["Shrink_Shutdown"] = "The source disk has been shrunk. Shut down the PC now?", ["RedultShrink"] = "Shrink Result",

@@ -46,7 +46,7 @@ namespace Duplicator.Tests
         {
             ImageHeader header = utils.recoveryPartitionToImage(path);
             Assert.True(utils.getChecksum(header, path));
-            Assert.True(utils.CheckDeviceIsInvalid(1));
+            Assert.True(utils.CheckDeviceIsValid(1));
             DiskInfo target = utils.getDiskInfos("Disk").Single(d => d.diskItem.diskValue == 1);
             utils.InitialPartition(1, "");
             var performer = new RecoveryPerformer(header, path, target, false, false, false, false);

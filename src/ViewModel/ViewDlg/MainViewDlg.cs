@@ -76,9 +76,8 @@ namespace Duplicator.ViewModel.ViewDlg
                 // already complete with true.
                 GetDialogWindow().ShowDialog();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string msg = e.Message;
                 throw;
             }
 
