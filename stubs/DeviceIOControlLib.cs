@@ -14,15 +14,11 @@ using DeviceIOControlLib.Objects.FileSystem;
 
 namespace DeviceIOControlLib.Objects.Enums
 {
-    /// <summary>Both spellings of the members are used by the callers.</summary>
     public enum PartitionStyle
     {
         MBR = 0,
         GPT = 1,
-        RAW = 2,
-        Mbr = MBR,
-        Gpt = GPT,
-        Raw = RAW
+        RAW = 2
     }
 }
 

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Management;
+using System.Runtime.Serialization.Formatters.Binary;
 using DeviceIOControlLib.Objects.Disk;
 using DeviceIOControlLib.Objects.Enums;
 using DeviceIOControlLib.Wrapper;
@@ -91,7 +92,7 @@ namespace Duplicator.LogicCore
         }
 
         /// <summary>True while the disk can be opened.</summary>
-        public bool CheckDeviceIsInvalid(int diskIndex)
+        public bool CheckDeviceIsValid(int diskIndex)
         {
             try
             {
@@ -175,7 +176,7 @@ namespace Duplicator.LogicCore
                 using (FileStream fs = new FileStream(headerPath, FileMode.Open, FileAccess.Read))
                 {
 #pragma warning disable SYSLIB0011
-                    return new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(fs) as ImageHeader;
+                    return new BinaryFormatter().Deserialize(fs) as ImageHeader;
 #pragma warning restore SYSLIB0011
                 }
             }

@@ -133,9 +133,9 @@ namespace Duplicator.VSS
                     readDisk.Position = 0;
                     readDisk.Length = table.Length;
                     readDisk.ReadBlocks(table.Length);
-                    System.Buffer.BlockCopy(_buffer, 0, table, 0, table.Length);
+                    Buffer.BlockCopy(_buffer, 0, table, 0, table.Length);
                     RecoveryPerformer.FitTable(table, gpt, _targetSize, dropped);
-                    System.Buffer.BlockCopy(table, 0, _buffer, 0, table.Length);
+                    Buffer.BlockCopy(table, 0, _buffer, 0, table.Length);
                     writeDisk.Position = 0;
                     writeDisk.WriteBlocks(table.Length);
                 }

@@ -157,7 +157,7 @@ namespace Duplicator.VSS
                     }
 
                     FitTable(table, gpt, _targetInfo.physicalDisk.Size, dropped);
-                    System.Buffer.BlockCopy(table, 0, _buffer, 0, table.Length);
+                    Buffer.BlockCopy(table, 0, _buffer, 0, table.Length);
                     writeDisk.Position = 0;
                     writeDisk.WriteBlocks(table.Length);
                 }
