@@ -74,7 +74,7 @@ namespace Duplicator.VSS
         }
 
         /// <summary>Runs on the caller's thread; the outcome is reported only through the events.</summary>
-        public void PerformBackup()
+        public void PerformClone()
         {
             try
             {

@@ -1068,8 +1068,8 @@ namespace Duplicator.ViewModel
     //clone thread
     private async Task RunCloneProcess()
     {
-        // Clears Status and starts timing on the UI thread, then runs PerformBackup on a
-        // thread-pool task so the window stays responsive. The await completes when PerformBackup
+        // Clears Status and starts timing on the UI thread, then runs PerformClone on a
+        // thread-pool task so the window stays responsive. The await completes when PerformClone
         // returns.
         Status = "";
 
@@ -1079,13 +1079,13 @@ namespace Duplicator.ViewModel
         await Task.Run(() =>
         {
             // Status is set from the worker thread, and the "IsRunning" application property is
-            // set before PerformBackup and cleared after it.
+            // set before PerformClone and cleared after it.
             Status = "Performing clone...";
 
             _isRunning = true;
             Application.Current.Properties["IsRunning"] = _isRunning;
 
-            _clonePerformer.PerformBackup();
+            _clonePerformer.PerformClone();
 
             _isRunning = false;
             Application.Current.Properties["IsRunning"] = _isRunning;

@@ -886,7 +886,7 @@ namespace Duplicator.ViewModel
             _stopwatch.Start();
             _dispatcherTimer.Start();
 
-            // PerformBackup runs on a pool thread. If it throws, the exception surfaces at
+            // PerformRecovery runs on a pool thread. If it throws, the exception surfaces at
             // StartClone's await, whose catch clears the running flag.
             await Task.Run(() =>
             {
@@ -895,7 +895,7 @@ namespace Duplicator.ViewModel
                 // The flag is also shared with other code through Application.Current.Properties
                 // under "IsRunning".
                 Application.Current.Properties["IsRunning"] = _isRunning;
-                _recoveryPerformer.PerformBackup();
+                _recoveryPerformer.PerformRecovery();
                 _isRunning = false;
                 Application.Current.Properties["IsRunning"] = _isRunning;
             });

@@ -56,7 +56,7 @@ namespace Duplicator.Tests
             performer.RecoveryFinished += () => finished = true;
             performer.RecoveriedSectorsOfItem += (total, block) => onProgress?.Invoke(performer, block);
             performer.RecoveryPartitionCount += (current, total) => { };
-            performer.PerformBackup();
+            performer.PerformRecovery();
             Assert.Null(failure);
             Assert.True(finished);
             return performer;
@@ -186,7 +186,7 @@ namespace Duplicator.Tests
             performer.CloneFinished += () => { };
             performer.ClonedSectorsOfItem += (total, block) => { };
             performer.ClonePartitionCount += (current, total) => { };
-            performer.PerformBackup();
+            performer.PerformClone();
             Assert.Null(failure);
             return performer;
         }
