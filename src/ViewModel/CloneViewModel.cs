@@ -623,35 +623,35 @@ namespace Duplicator.ViewModel
         }
         // The index stays -1 when a list is empty. Any exception from opening a disk is swallowed
         // and leaves that disk null.
-        int sindex = -1;
-        int tindex = -1;
+        int sourceDiskIndex = -1;
+        int targetDiskIndex = -1;
         if (SourceDisk.Count > 0)
         {
             SelectedSourceDisk = _sourceDiskInfos[0].diskItem;
-            sindex = SelectedSourceDisk.diskValue;
+            sourceDiskIndex = SelectedSourceDisk.diskValue;
             _sourceInfo = _sourceDiskInfos[IndexSourceDisk];
         }
         if (TargetDisk.Count > 0)
         {
             SelectedTargetDisk = _targetDiskInfos[0].diskItem;
-            tindex = SelectedTargetDisk.diskValue;
+            targetDiskIndex = SelectedTargetDisk.diskValue;
             _targetInfo = _targetDiskInfos[IndexTargetDisk];
         }
         sourceDisk = null;
         targetDisk = null;
         try
         {
-            sourceDisk = new PhysicalDisk(sindex);
+            sourceDisk = new PhysicalDisk(sourceDiskIndex);
         }
-        catch (Exception e)
+        catch (Exception)
         {
 
         }
         try
         {
-            targetDisk = new PhysicalDisk(tindex);
+            targetDisk = new PhysicalDisk(targetDiskIndex);
         }
-        catch (Exception e)
+        catch (Exception)
         {
 
         }
@@ -741,7 +741,7 @@ namespace Duplicator.ViewModel
             // told to refresh and nothing else is updated.
             targetDisk = new PhysicalDisk(SelectedTargetDisk.diskValue);
         }
-        catch (Exception e)
+        catch (Exception)
         {
             await Msg.Info("Destination disk not found, please refresh destination list.",false);
             return;
@@ -830,7 +830,7 @@ namespace Duplicator.ViewModel
             // is now, not as it was when selected.
             targetDisk = new PhysicalDisk(targetDiskIndex);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             await Msg.Info("Destination disk not found, please refresh destination list.", false);
             return;
